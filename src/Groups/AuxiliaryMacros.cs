@@ -58,9 +58,9 @@ namespace ObneRen.Groups {
 		[ExcelFunction(IsHidden = true, IsMacroType = true)]
 		public static bool FormatCellAsDate() {
 			var app = (Application) ExcelDnaUtil.Application;
-			dynamic yearCode = app.International[XlApplicationInternational.xlYearCode];
-			dynamic monthCode = app.International[XlApplicationInternational.xlMonthCode];
-			dynamic dayCode = app.International[XlApplicationInternational.xlDayCode];
+			dynamic yearCode = app[XlApplicationInternational.xlYearCode];
+			dynamic monthCode = app[XlApplicationInternational.xlMonthCode];
+			dynamic dayCode = app[XlApplicationInternational.xlDayCode];
 			// The day, month and year letters come from the local Excel install, because
 			// NumberFormatLocal expects local codes. With codes d, m and y this gives
 			// "dd.mm.yyyy".

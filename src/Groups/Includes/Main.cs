@@ -202,7 +202,8 @@ namespace ObneRen.Groups.Includes
 
             LogFunctionDataAfterExecute(res.ToString());
 
-            return new RestFuncResult(ERestFuncStatus.HasData, res);
+            // The async path already gives a RestFuncResult; only a cached value is wrapped.
+            return res is RestFuncResult asyncResult ? asyncResult : new RestFuncResult(ERestFuncStatus.HasData, res);
         }
 
         /// <summary>
