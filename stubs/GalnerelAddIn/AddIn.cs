@@ -16,7 +16,6 @@ namespace GalnerelAddIn
     {
         private readonly object _lockLog = new object();
         private readonly List<IUtilsEvents> _listeners = new List<IUtilsEvents>();
-        private readonly Dictionary<string, LocalizationLibrary> _libraries = new Dictionary<string, LocalizationLibrary>();
 
         /// <summary>The folder the add-in was installed in, where its data files lie.</summary>
         public static string Folder => Path.GetDirectoryName(new Uri(typeof(AddIn).Assembly.CodeBase).LocalPath);
@@ -56,15 +55,8 @@ namespace GalnerelAddIn
 
         public PackageRequest GetRestPackageRequestInstance() => new PackageRequest(this);
 
-        public LocalizationLibrary GetLocalizationLibraryInstance(string translationClass)
-        {
-            lock (_libraries)
-            {
-                if (!_libraries.TryGetValue(translationClass, out var library))
-                    _libraries.Add(translationClass, library = new LocalizationLibrary(translationClass));
-                return library;
-            }
-        }
+        /// <summary>The translations as the file holds them now.</summary>
+        public LocalizationLibrary GetLocalizationLibraryInstance(string translationClass) => new LocalizationLibrary(translationClass);
 
         public void AddCallbackListener(IUtilsEvents callbackEvents)
         {
