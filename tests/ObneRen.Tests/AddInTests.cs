@@ -29,6 +29,22 @@ namespace ObneRen.Tests
         }
 
         [Fact]
+        public void UnregisterFunctionsRemovesEveryFunction()
+        {
+            _excel.Calc("UnregisterFunctions()");
+            try
+            {
+                Assert.Empty(ExcelSession.RegisteredFunctions());
+                Assert.Equal("#NAME?", _excel.Calc("GalnerelMaturityDate(\"RU000A0JX0J2\")").Text);
+            }
+            finally
+            {
+                Initialization.RegisterFunctions();
+            }
+            Assert.Equal(232, ExcelSession.RegisteredFunctions().Count);
+        }
+
+        [Fact]
         public void SignedOutAndWizardAnswerTheirTextInTheChosenLanguage()
         {
             var addIn = _excel.Session.MainAddIn;
