@@ -878,7 +878,7 @@ namespace ObneRen.Groups
                     udfField = "z_spread_swap_curve";
                     break;
                 default:
-                    return RestFuncResult.Error;
+                    return SendResultToExcel(RestFuncResult.Error);
             }
 
             return
