@@ -84,7 +84,7 @@ namespace GalnerelAddIn.REST
         public Response MakePackageRequest(string postBody)
         {
             var package = (JArray)DataTables.Parse(postBody)["package"];
-            _addIn.LogDebug($"Сервис данных: пакет из {package.Count} операций", "Data Service");
+            _addIn.LogDebug($"Сервис данных: пакет из {package.Count} операций{Environment.NewLine}{postBody}", "Data Service");
             return Response.FromItems(package.Select(operation => DataService.Answer((string)operation["operation"], ((JArray)operation["args"]).Select(a => a.Type == JTokenType.Null ? null : a.ToString()).ToList())));
         }
     }
