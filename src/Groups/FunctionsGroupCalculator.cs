@@ -182,8 +182,7 @@ namespace ObneRen.Groups {
             string calcField = string.Empty;
 
             // CalcTo selects the curve: 0, the default when omitted, maps to ZSpreadGCurve and 1
-            // to ZSpreadSwap. Any other integer returns RestFuncResult.Error before any request is
-            // made.
+            // to ZSpreadSwap. Any other integer answers #VALUE! before any request is made.
             switch (calcTo) {
                 case 0:
                     calcField = "ZSpreadGCurve";
@@ -192,7 +191,7 @@ namespace ObneRen.Groups {
                     calcField = "ZSpreadSwap";
                     break;
                 default:
-                    return RestFuncResult.Error;
+                    return SendResultToExcel(RestFuncResult.Error);
             }
 
             var res = RunRest(
