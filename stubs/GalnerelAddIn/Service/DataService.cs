@@ -17,6 +17,11 @@ namespace GalnerelAddIn.Service
         /// <summary>Tables whose fields the service computes: (field, arguments) to a value, null for no data.</summary>
         private static readonly Dictionary<string, Func<string, IList<string>, object>> Computed = new Dictionary<string, Func<string, IList<string>, object>>
         {
+            ["bondcalc/ByRelCleanPrice"] = BondCalculator.ByPrice,
+            ["bondcalc/ByYeldToMaturityEff"] = (field, args) => BondCalculator.ByYield(field, args, false),
+            ["bondcalc/ByYeldToOffertEff"] = (field, args) => BondCalculator.ByYield(field, args, true),
+            ["emissions/aci"] = BondCalculator.AccruedInterest,
+            ["emissions/nonquot_diachronic_props"] = BondCalculator.Outstanding,
         };
 
         public static JObject Answer(string operation, IList<string> args)
