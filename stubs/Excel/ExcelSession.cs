@@ -80,8 +80,8 @@ namespace Excel
             var deadline = DateTime.Now + CalculationTimeout;
             while (ExcelHost.HasPendingAsync() && DateTime.Now < deadline)
             {
-                foreach (var reference in ExcelHost.WaitForRecalc(TimeSpan.FromMilliseconds(500)))
-                    Evaluate(cells.First(c => c.Address == reference.ToA1()));
+                foreach (var cell in ExcelHost.WaitForRecalc(TimeSpan.FromMilliseconds(500)).Select(r => cells.FirstOrDefault(c => c.Address == r.ToA1())).Where(c => c != null))
+                    Evaluate(cell);
                 ExcelHost.RunMacros();
             }
             ExcelHost.EndCalculation();
