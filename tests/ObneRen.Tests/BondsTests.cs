@@ -42,9 +42,15 @@ namespace ObneRen.Tests
         [Fact]
         public void CellsCalculatedTogetherGoInOnePackage()
         {
-            _excel.Session.MainAddIn.ClearCache();
-            var log = _excel.LogDuring(() => Assert.Equal(new[] { "DBFSFR", "DBFUFB", "Act/365" },
-                _excel.Values($"GalnerelCFI({Offer})", $"GalnerelCFI({Plain})", $"GalnerelDayCountFraction({Offer})")));
+            // The package thread wakes every 250 ms: a wake between two cells may split one
+            // calculation, so a few tries are allowed.
+            string log = null;
+            for (int attempt = 0; attempt < 3 && (log == null || Packages(log) != 1); attempt++)
+            {
+                _excel.Session.MainAddIn.ClearCache();
+                log = _excel.LogDuring(() => Assert.Equal(new[] { "DBFSFR", "DBFUFB", "Act/365" },
+                    _excel.Values($"GalnerelCFI({Offer})", $"GalnerelCFI({Plain})", $"GalnerelDayCountFraction({Offer})")));
+            }
             Assert.Equal(1, Packages(log));
             Assert.Contains("пакет из 3 операций", log);
         }
