@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ObneRen.Tests
@@ -15,8 +14,6 @@ namespace ObneRen.Tests
         {
             _excel = excel;
         }
-
-        private static int Packages(string log) => Regex.Matches(log, "пакет из").Count;
 
         [Fact]
         public void FunctionsAnswerTheirRowsConvertedWithTheCellFormat()
@@ -45,13 +42,13 @@ namespace ObneRen.Tests
             // The package thread wakes every 250 ms: a wake between two cells may split one
             // calculation, so a few tries are allowed.
             string log = null;
-            for (int attempt = 0; attempt < 3 && (log == null || Packages(log) != 1); attempt++)
+            for (int attempt = 0; attempt < 3 && (log == null || Log.Packages(log).Count != 1); attempt++)
             {
                 _excel.Session.MainAddIn.ClearCache();
                 log = _excel.LogDuring(() => Assert.Equal(new[] { "DBFSFR", "DBFUFB", "Act/365" },
                     _excel.Values($"GalnerelCFI({Offer})", $"GalnerelCFI({Plain})", $"GalnerelDayCountFraction({Offer})")));
             }
-            Assert.Equal(1, Packages(log));
+            Assert.Equal(1, Log.Packages(log).Count);
             Assert.Contains("пакет из 3 операций", log);
         }
 
@@ -60,7 +57,7 @@ namespace ObneRen.Tests
         {
             var formula = $"GalnerelStatusName({Plain})";
             _excel.Calc(formula);
-            Assert.Equal(0, Packages(_excel.LogDuring(() => Assert.Equal("В обращении", _excel.Calc(formula).Text))));
+            Assert.Empty(Log.Packages(_excel.LogDuring(() => Assert.Equal("В обращении", _excel.Calc(formula).Text))));
             _excel.Session.MainAddIn.ClearCache();
             var log = _excel.LogDuring(() => Assert.Equal("В обращении", _excel.Calc(formula).Text));
             Assert.Contains("пакет из 1 операций", log);
@@ -88,7 +85,7 @@ namespace ObneRen.Tests
         public void Floor593AnswersNoDataWithoutARequestAndFloorsBelowOneMeanFour()
         {
             var log = _excel.LogDuring(() => Assert.Equal(NoData, _excel.Calc($"GalnerelBondLastPriceDate({Plain},593)").Text));
-            Assert.Equal(0, Packages(log));
+            Assert.Empty(Log.Packages(log));
             Assert.Equal(new[] { "05/17/2024", "05/17/2024", NoData },
                 _excel.Values($"GalnerelBondLastPriceDate({Plain},0)", $"GalnerelBondLastPriceDate({Plain},-1)", $"GalnerelBondLastPriceDate({Plain},1)"));
         }

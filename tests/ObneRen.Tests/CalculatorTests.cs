@@ -23,7 +23,7 @@ namespace ObneRen.Tests
 
         /// <summary>Operations the data service was asked during the action.</summary>
         private int Operations(Action action) =>
-            Regex.Matches(_excel.LogDuring(action), @"пакет из (\d+) операций").Cast<Match>().Sum(m => int.Parse(m.Groups[1].Value));
+            Log.Packages(_excel.LogDuring(action)).Sum();
 
         [Fact]
         public void AllFunctionsAnswerFiguresOnTwoBondsAndEmptyArgumentsAnswerValueError()

@@ -43,7 +43,7 @@ namespace ObneRen.Tests
                     "GalnerelRAS(2002,\"2023-12-31\",)"));
             // A code in none of the lists answers no data without asking the service.
             var log = _excel.LogDuring(() => Assert.Equal("Нет данных", _excel.Calc("GalnerelRAS(2002,\"2023-12-31\",3100)").Text));
-            Assert.DoesNotContain("Сервис данных", log);
+            Assert.Empty(Log.Packages(log));
         }
 
         [Fact]

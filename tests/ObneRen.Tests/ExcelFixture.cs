@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Excel;
 using GalnerelAddIn.Localization;
 using Xunit;
@@ -37,6 +38,13 @@ namespace ObneRen.Tests
                 return new StreamReader(stream).ReadToEnd();
             }
         }
+    }
+
+    public static class Log
+    {
+        /// <summary>The number of operations of each package the data service received, by its log lines.</summary>
+        public static List<int> Packages(string log) =>
+            Regex.Matches(log, @"пакет из (\d+) операций").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
     }
 
     [CollectionDefinition("Excel")]

@@ -92,7 +92,7 @@ namespace ObneRen.Tests
                 F("GalnerelAskPrice", Bond, Day, "593"),
                 F("GalnerelTradingVolume", Bond, Day, "593", "2"),
                 F("GalnerelOnlineAskPrice", Bond, "593"))));
-            Assert.DoesNotContain("Сервис данных", log);
+            Assert.Empty(Log.Packages(log));
         }
 
         [Fact]
