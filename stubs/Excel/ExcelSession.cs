@@ -16,11 +16,12 @@ namespace Excel
 {
     public class CellResult
     {
-        public string Address;
+        public ExcelReference Reference;
         public string Formula;
         public object Value;
         public string Format;
 
+        public string Address => Reference.ToA1();
         public string Text => ExcelSession.FormatValue(Value);
     }
 
@@ -73,14 +74,14 @@ namespace Excel
         /// <summary>Puts the formulas into the next rows of column A and calculates them together.</summary>
         public List<CellResult> Calculate(IEnumerable<string> formulas)
         {
-            var cells = formulas.Select(f => new CellResult { Address = new ExcelReference(_rows++, 0).ToA1(), Formula = f }).ToList();
+            var cells = formulas.Select(f => new CellResult { Reference = new ExcelReference(_rows++, 0), Formula = f }).ToList();
             foreach (var cell in cells)
                 Evaluate(cell);
             ExcelHost.RunMacros();
             var deadline = DateTime.Now + CalculationTimeout;
             while (ExcelHost.HasPendingAsync() && DateTime.Now < deadline)
             {
-                foreach (var cell in ExcelHost.WaitForRecalc(TimeSpan.FromMilliseconds(500)).Select(r => cells.FirstOrDefault(c => c.Address == r.ToA1())).Where(c => c != null))
+                foreach (var cell in ExcelHost.WaitForRecalc(TimeSpan.FromMilliseconds(500)).Select(r => cells.FirstOrDefault(c => c.Reference.Equals(r))).Where(c => c != null))
                     Evaluate(cell);
                 ExcelHost.RunMacros();
             }
@@ -92,11 +93,10 @@ namespace Excel
 
         private static void Evaluate(CellResult cell)
         {
-            var reference = new ExcelReference(int.Parse(cell.Address.Substring(1)) - 1, 0);
             if (!Formula.TryParse(cell.Formula, out string name, out object[] args))
                 cell.Value = ExcelError.ExcelErrorName;
             else
-                cell.Value = ExcelHost.Evaluate(reference, name, args);
+                cell.Value = ExcelHost.Evaluate(cell.Reference, name, args);
         }
 
         public static string FormatValue(object value)
