@@ -239,9 +239,9 @@ namespace ObneRen
                 {
                     int emitentId = (int)resultEmitentId;
 
-                    // The original code string is used as the field name, so text such as "01110"
-                    // parses but then looks up a field that does not match "1110".
-                    object resultValue = RestGetFinReportData(MethodInfo.GetCurrentMethod().Name, emitentId, _date, code, report, ConvertResultToDouble);
+                    // The parsed code is used as the field name, so text such as "01110" looks up
+                    // the field "1110".
+                    object resultValue = RestGetFinReportData(MethodInfo.GetCurrentMethod().Name, emitentId, _date, _code.ToString(), report, ConvertResultToDouble);
 
                     if (resultValue is double)
                     {

@@ -101,12 +101,11 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    // Data is indexed directly, not through ContainsKey as the cache branch is. A
-                    // returned dictionary that lacks udfField would throw KeyNotFoundException
-                    // here.
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    // A returned dictionary that lacks udfField counts as no data, as in the cache
+                    // branch.
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        DateTime dt = Utils.UnixTimeStampToDateTime(result2.Data[udfField]);
+                        DateTime dt = Utils.UnixTimeStampToDateTime(dataValue);
                         if (Utils.IsCorrectDateTime(dt)) return dt;
                     }
                     // Data that is missing, empty or holds an invalid date all give the same
@@ -190,9 +189,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        DateTime dt = Utils.UnixTimeStampToDateTime(result2.Data[udfField]);
+                        DateTime dt = Utils.UnixTimeStampToDateTime(dataValue);
                         if (Utils.IsCorrectDateTime(dt)) return dt;
                     }
                     // A call date that is invalid or absent ends in the no-data message.
@@ -271,9 +270,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        DateTime dt = Utils.UnixTimeStampToDateTime(result2.Data[udfField]);
+                        DateTime dt = Utils.UnixTimeStampToDateTime(dataValue);
                         if (Utils.IsCorrectDateTime(dt)) return dt;
                     }
                     // A put date that is invalid or absent ends in the no-data message.
@@ -341,11 +340,11 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         // This conversion matches the cache branch, so a cache hit and a fresh
                         // fetch produce the same type.
-                        return Utils.ToDouble(result2.Data[udfField]);
+                        return Utils.ToDouble(dataValue);
                     }
                     return GetNoDataMessage();
                 });
@@ -409,9 +408,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        return Utils.ToDouble(result2.Data[udfField]);
+                        return Utils.ToDouble(dataValue);
                     }
                     return GetNoDataMessage();
                 });
@@ -501,9 +500,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        return Utils.ToDouble(result2.Data[udfField]);
+                        return Utils.ToDouble(dataValue);
                     }
                     return GetNoDataMessage();
                 });
@@ -571,9 +570,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        return Utils.ToDouble(result2.Data[udfField]);
+                        return Utils.ToDouble(dataValue);
                     }
                     return GetNoDataMessage();
                 });
@@ -639,9 +638,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        return Utils.ToDouble(result2.Data[udfField]);
+                        return Utils.ToDouble(dataValue);
                     }
                     return GetNoDataMessage();
                 });
@@ -708,10 +707,10 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         // The string is returned as is, which matches the cache branch.
-                        return result2.Data[udfField];
+                        return dataValue;
                     }
                     return GetNoDataMessage();
                 });
@@ -778,9 +777,9 @@ namespace ObneRen.Groups
                     string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && !String.IsNullOrEmpty(result2.Data[udfField]))
+                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
-                        return Utils.ToDouble(result2.Data[udfField]);
+                        return Utils.ToDouble(dataValue);
                     }
                     return GetNoDataMessage();
                 });

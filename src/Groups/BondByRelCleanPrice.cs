@@ -144,10 +144,10 @@ namespace ObneRen.Groups
             if (dataFromCache != null && (dataFromCache.ContainsKey(udfFirst) || dataFromCache.ContainsKey(udfSecond)))
             {
                 // GSpread is preferred. TSpread is used only when GSpread is empty.
-                var udfValue = dataFromCache[udfFirst];
+                dataFromCache.TryGetValue(udfFirst, out var udfValue);
                 if (string.IsNullOrEmpty(udfValue))
                 {
-                    udfValue = dataFromCache[udfSecond];
+                    dataFromCache.TryGetValue(udfSecond, out udfValue);
                 }
                 result = string.IsNullOrEmpty(udfValue)
                     ? GetNoDataMessage()
@@ -178,10 +178,10 @@ namespace ObneRen.Groups
                     // The same GSpread-then-TSpread order applies as for cached data.
                     if (queueTask.Data != null && (queueTask.Data.ContainsKey(udfFirst) || queueTask.Data.ContainsKey(udfSecond)))
                     {
-                        var udfValue = queueTask.Data[udfFirst];
+                        queueTask.Data.TryGetValue(udfFirst, out var udfValue);
                         if (string.IsNullOrEmpty(udfValue))
                         {
-                            udfValue = queueTask.Data[udfSecond];
+                            queueTask.Data.TryGetValue(udfSecond, out udfValue);
                         }
                         if (!string.IsNullOrEmpty(udfValue))
                         {
@@ -300,9 +300,9 @@ namespace ObneRen.Groups
                         return messageByErrorCode;
                     }
 
-                    if (queueTask.Data != null && !queueTask.Data[udfField].IsNullEmptyOrZero())
+                    if (queueTask.Data != null && queueTask.Data.TryGetValue(udfField, out var dataValue) && !dataValue.IsNullEmptyOrZero())
                     {
-                        return queueTask.Data[udfField].ToDouble();
+                        return dataValue.ToDouble();
                     }
 
                     return GetNoDataMessage();
@@ -378,9 +378,9 @@ namespace ObneRen.Groups
                         return messageByErrorCode;
                     }
 
-                    if (queueTask.Data != null && !queueTask.Data[udfField].IsNullEmptyOrZero())
+                    if (queueTask.Data != null && queueTask.Data.TryGetValue(udfField, out var dataValue) && !dataValue.IsNullEmptyOrZero())
                     {
-                        return queueTask.Data[udfField].ToDouble();
+                        return dataValue.ToDouble();
                     }
 
                     return GetNoDataMessage();
@@ -507,9 +507,9 @@ namespace ObneRen.Groups
                         return messageByErrorCode;
                     }
 
-                    if (queueTask.Data != null && !string.IsNullOrEmpty(queueTask.Data[udfField]))
+                    if (queueTask.Data != null && queueTask.Data.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
                     {
-                        return queueTask.Data[udfField].ToDouble();
+                        return dataValue.ToDouble();
                     }
 
                     return GetNoDataMessage();

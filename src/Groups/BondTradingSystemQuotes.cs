@@ -422,9 +422,9 @@ namespace ObneRen.Groups
           return GetResult(delegate
           {
             return GetUdfBondTsq(code, tradingFloorId, dateInMySqlFormat);
-          }, delegate (Result result)
+          }, delegate (Result taskResult)
           {
-            return ResultToDictionaryValueDouble(result, udfField);
+            return ResultToDictionaryValueDouble(taskResult, udfField);
           }, cacheKey);
         });
       }
@@ -1159,7 +1159,7 @@ namespace ObneRen.Groups
         return GetFetchingDataMessage();
       }
 
-      AuxiliaryMacros.FormatCellAsDate();
+      AuxiliaryMacros.FormatCellAsDefault();
       PrepareFunctionAfterExecute(result.ToString());
       return result;
     }

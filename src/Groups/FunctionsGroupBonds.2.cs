@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Reflection;
 using GalnerelAddIn.REST.Responses;
 using ObneRen.Groups.Includes;
@@ -110,10 +111,9 @@ namespace ObneRen.Groups
 
             if (result != null) {
                 double liqindex;
-                // The decimal point is swapped for a comma before parsing, so the parse depends on
-                // the current culture accepting a comma separator; if it fails, the raw service
-                // value is returned unchanged.
-                if (double.TryParse(result.ToString().Replace(".", ","), out liqindex))
+                // The service sends the number with a decimal point, so it is parsed with the
+                // invariant culture; if it fails, the raw service value is returned unchanged.
+                if (double.TryParse(result.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out liqindex))
                 {
                     // The index is scaled by ten and rounded to a whole number, so a value of 0.73
                     // becomes 7 and 0.75 becomes 8 under Math.Round's default banker's rounding at

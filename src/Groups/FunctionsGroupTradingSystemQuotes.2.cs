@@ -583,13 +583,14 @@ namespace ObneRen.Groups {
       var inFunctionWizardOrNotAuthorized = GetInFunctionWizardOrNotAuthorizedMessage();
       if (inFunctionWizardOrNotAuthorized != string.Empty) return inFunctionWizardOrNotAuthorized;
       if (string.IsNullOrWhiteSpace(bondId)) return ExcelError.ExcelErrorValue;
+      bondId = bondId.Trim();
       // Same venue 593 short-circuit as the udf_bond_tsq helper, but there is no default
       // substitution here. An id of 0 or below is sent to the service as given.
       if (tradingFloorId == 593) return GetNoDataMessage();
       var parameters = new object[] { bondId, tradingFloorId };
-      // This key has no field name and uses the untrimmed bond id. Entries are separated by the
+      // This key has no field name and uses the trimmed bond id. Entries are separated by the
       // BondTsqRt region, and udfField is passed separately, so one fetched row serves every
-      // real-time field for that bond and venue. " X" and "X" are cached and requested separately.
+      // real-time field for that bond and venue. " X" and "X" share one entry.
       var key = $"{bondId};{tradingFloorId}";
       
       var result = CallRestFunction(

@@ -77,9 +77,9 @@ namespace ObneRen.Groups
                         return messageByErrorCode;
                     }
 
-                    if (queueTask.Data != null && !string.IsNullOrEmpty(queueTask.Data[udfField]))
+                    if (queueTask.Data != null && queueTask.Data.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
                     {
-                        return queueTask.Data[udfField].ToDouble();
+                        return dataValue.ToDouble();
                     }
 
                     return GetNoDataMessage();

@@ -105,9 +105,9 @@ namespace ObneRen.Groups
 					}
 					// A missing or empty field counts as no data rather than as an error; only a
 					// known error code yields an error message.
-					if (result.Data != null && !string.IsNullOrEmpty(result.Data[udfField]))
+					if (result.Data != null && result.Data.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
 					{
-						return result.Data[udfField].ToDouble();
+						return dataValue.ToDouble();
 					}
 					return GetNoDataMessage();
 				});
@@ -204,9 +204,9 @@ namespace ObneRen.Groups
 					{
 						return udfError;
 					}
-					if (result.Data != null && !string.IsNullOrEmpty(result.Data[udfField]))
+					if (result.Data != null && result.Data.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
 					{
-						return result.Data[udfField].ToDouble();
+						return dataValue.ToDouble();
 					}
 					return GetNoDataMessage();
 				});

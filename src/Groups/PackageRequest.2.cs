@@ -37,6 +37,11 @@ namespace ObneRen.Groups
         private static readonly TimeSpan _cacheLifeTime = new TimeSpan(0, 15, 0);//Пример для пункта 2.3, кэш на 15 минут
 
         /// <summary>
+        /// How long a caller waits for its result before it is given a timeout
+        /// </summary>
+        private static readonly TimeSpan _waitTimeout = new TimeSpan(0, 5, 0);
+
+        /// <summary>
         /// Заглушка для синхронизации
         /// </summary>
         private static readonly Object _lockCacheQueue = new System.Object();//Заглушка для синхронизации
@@ -69,15 +74,21 @@ namespace ObneRen.Groups
         internal static PackageResponseOperation WaitResult(PackageRequestOperation operation)
         {
             // Blocks the calling thread, polling every 50 ms, until the worker stores a result
-            // under this key. There is no timeout: if the key never reaches cacheResult, the
-            // caller waits forever.
-            while (!cacheResult.ContainsKey(operation.CacheKey))
+            // under this key. A key that does not reach cacheResult within _waitTimeout gives a
+            // Timeout result.
+            var deadline = DateTime.Now + _waitTimeout;
+            while (DateTime.Now < deadline)
             {
+                lock (_lockCacheResult)
+                {
+                    if (cacheResult.TryGetValue(operation.CacheKey, out var cache))
+                    {
+                        return cache.Result;
+                    }
+                }
                 Thread.Sleep(50);
             }
-            // Reads the entry without taking _lockCacheResult, so it relies on the worker having
-            // fully built Result before adding the entry to cacheResult.
-            return cacheResult[operation.CacheKey].Result;
+            return new PackageResponseOperation() { Code = Queue.ResultCodes.Timeout };
         }
 
         /// <summary>
@@ -87,11 +98,14 @@ namespace ObneRen.Groups
         /// <returns></returns>
         internal static PackageResponseOperation GetDataNow(String cacheKey)
         {
-            // This check and the read below run without a lock, so the entry is checked twice for
-            // one lookup. An entry is returned only while it is younger than _cacheLifeTime.
-            if (cacheResult.ContainsKey(cacheKey))
+            // An entry is returned only while it is younger than _cacheLifeTime.
+            PackageDataCache cache;
+            lock (_lockCacheResult)
             {
-                PackageDataCache cache = cacheResult[cacheKey];
+                cacheResult.TryGetValue(cacheKey, out cache);
+            }
+            if (cache != null)
+            {
                 // CacheTime is set once for a whole batch. For example, an entry written at
                 // 10:00:00 is served until just before 10:15:00; at 10:15:00 or later it is
                 // removed, and null is returned.
@@ -149,42 +163,43 @@ namespace ObneRen.Groups
             PackageDataCache cacheResponse;
 
             // A key that is already waiting shares its request, so identical formulas produce only
-            // one entry in the batch. Because this check and the Add below are not locked
-            // together, a duplicate key can make Add throw.
-            if (cacheWaiting.ContainsKey(cacheKey))
+            // one entry in the batch. The check and the Add below are locked together with the
+            // worker's removal.
+            lock (_lockCache)
             {
-                return cacheWaiting[cacheKey].Request;
-            }
-            
-            //Если данные еще даже не были поставлены в очередь, то сначала создаем объект, описывающий запрос
-            PackageRequestOperation operation = new PackageRequestOperation()
-            {
-                OperationName = operationName,
-                CacheKey = cacheKey,
-                Parameters = args,
-            };
-            
-            //Теперь создаем объект кэширования запроса к серверу и добавляем его в очередь
-            cacheResponse = new PackageDataCache()
-            {
-                CacheKey = cacheKey,
-                Request = operation
-            };
+                if (cacheWaiting.ContainsKey(cacheKey))
+                {
+                    return cacheWaiting[cacheKey].Request;
+                }
 
-            // The request must be registered as waiting before it is queued. Otherwise the worker
-            // could finish it and try to remove a key that is not there yet.
-            cacheWaiting.Add(cacheKey, cacheResponse);
+                //Если данные еще даже не были поставлены в очередь, то сначала создаем объект, описывающий запрос
+                PackageRequestOperation operation = new PackageRequestOperation()
+                {
+                    OperationName = operationName,
+                    CacheKey = cacheKey,
+                    Parameters = args,
+                };
+
+                //Теперь создаем объект кэширования запроса к серверу и добавляем его в очередь
+                cacheResponse = new PackageDataCache()
+                {
+                    CacheKey = cacheKey,
+                    Request = operation
+                };
+
+                // The request must be registered as waiting before it is queued. Otherwise the worker
+                // could finish it and try to remove a key that is not there yet.
+                cacheWaiting.Add(cacheKey, cacheResponse);
+            }
 
             lock (_lockCacheQueue)
             {//Защищено на случай, если одновременно будут вызваны две абуекции со слегка разным параметром и будет задействован код постановки в очередь запроса
-                // Only the queue itself is locked. cacheWaiting is changed outside _lockCache
-                // here, but inside it in MakeRequest.
                 cacheQueue.Add(cacheResponse);
             }
 
             // The returned operation carries CacheKey, which the caller later passes to
             // WaitResult.
-            return operation;
+            return cacheResponse.Request;
         }
 
         /// <summary>
@@ -287,11 +302,9 @@ namespace ObneRen.Groups
                     if (restResponseItems != null && restResponseItems.Count > i)
                     {
                         Dictionary<String, String> response = restResponseItems[i];
-                        // The indexer throws KeyNotFoundException if the server omits "resolve" or
-                        // "reject". That exception ends MakeRequest, and every waiting caller then
-                        // waits forever.
-                        operationResult.Resolve = response["resolve"];
-                        operationResult.Reject = response["reject"];
+                        // A "resolve" or "reject" that the server omits is left null.
+                        operationResult.Resolve = response.TryGetValue("resolve", out var resolve) ? resolve : null;
+                        operationResult.Reject = response.TryGetValue("reject", out var reject) ? reject : null;
                     }
                     else
                     {//Если набор результантных данных меньше количества запросов, то значит, результат какой-то запрос не обработан
@@ -313,9 +326,9 @@ namespace ObneRen.Groups
                     foreach (var cache in cacheTasks)
                     {//Передаем время кэшированного результата
                         cache.CacheTime = now;
-                        // Add throws if the key is already present, for example when an expired
-                        // entry has not yet been removed by GetDataNow.
-                        cacheResult.Add(cache.CacheKey, cache);
+                        // An older entry under the same key, for example an expired one not yet
+                        // removed by GetDataNow, is replaced.
+                        cacheResult[cache.CacheKey] = cache;
                     }
                 }
 

@@ -155,18 +155,18 @@ namespace ObneRen.Groups {
 		}
 
 		internal static PackageOperationResponse? GetDataNow(string cacheKey) {
-			if (_dicResults.TryGetValue(cacheKey, out var result)) {
-				// A waiting entry returns null, the same as a missing one.
-				if (!result.IsWaiting) {
-					var now = DateTime.Now;
-					// A per-request lifetime overrides the 15 minute default. For example, a
-					// result stored at 10:00 with no lifetime is served until 10:15. After that it
-					// is removed and null is returned.
-					var ttl = (result.Request.CacheLifeTime != null && result.Request.CacheLifeTime.HasValue) ? result.Request.CacheLifeTime.Value : _cacheLifeTime;
-					if (now.Subtract(result.CacheTime) < ttl) {
-						return result.Result;
-					}
-					lock (_lockOperationsQueue) {
+			lock (_lockResults) {
+				if (_dicResults.TryGetValue(cacheKey, out var result)) {
+					// A waiting entry returns null, the same as a missing one.
+					if (!result.IsWaiting) {
+						var now = DateTime.Now;
+						// A per-request lifetime overrides the 15 minute default. For example, a
+						// result stored at 10:00 with no lifetime is served until 10:15. After that it
+						// is removed and null is returned.
+						var ttl = (result.Request.CacheLifeTime != null && result.Request.CacheLifeTime.HasValue) ? result.Request.CacheLifeTime.Value : _cacheLifeTime;
+						if (now.Subtract(result.CacheTime) < ttl) {
+							return result.Result;
+						}
 						_dicResults.Remove(cacheKey);
 					}
 				}
@@ -175,12 +175,18 @@ namespace ObneRen.Groups {
 		}
 
 		internal static void AddToQueue(string operationName, string cacheKey, TimeSpan? cacheLifeTime, params object[] args) {
-			// A key that is already queued or in flight is not added again, so each key is
-			// requested once until its answer arrives.
-			if (_listOperationsQueue.Any(s => s.CacheKey == cacheKey) || (_dicResults.TryGetValue(cacheKey, out var result) && result.IsWaiting)) {
-				return;
-			}
 			lock (_lockOperationsQueue) {
+				// A key that is already queued or in flight is not added again, so each key is
+				// requested once until its answer arrives. An answered key that is queued again
+				// waits from now on, so its old answer is no longer served.
+				lock (_lockResults) {
+					if (_listOperationsQueue.Any(s => s.CacheKey == cacheKey) || (_dicResults.TryGetValue(cacheKey, out var result) && result.IsWaiting)) {
+						return;
+					}
+					if (result != null) {
+						result.IsWaiting = true;
+					}
+				}
 				var operation = new PackageOperation {
 					CacheKey = cacheKey,
 					IsWaiting = true,
@@ -358,11 +364,11 @@ namespace ObneRen.Groups {
 					Code = result.Code
 				};
 				// An item missing for this position sets the code to Error and leaves Resolve and
-				// Reject null.
+				// Reject null; a field missing from an item is left null.
 				if (rItems != null && rItems.Count > i) {
 					var dicItem = rItems[i];
-					ri.Resolve = dicItem["resolve"];
-					ri.Reject = dicItem["reject"];
+					ri.Resolve = dicItem.TryGetValue("resolve", out var resolve) ? resolve : null;
+					ri.Reject = dicItem.TryGetValue("reject", out var reject) ? reject : null;
 				} else {
 					ri.Code = Queue.ResultCodes.Error;
 				}

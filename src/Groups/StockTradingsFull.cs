@@ -92,8 +92,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				
 				// A missing or empty response field falls through to the no-data message below.
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField].ToDouble());
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue.ToDouble());
 
 				return (GetNoDataMessage());
 			});
@@ -161,8 +161,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField].ToDouble());
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue.ToDouble());
 
 				return (GetNoDataMessage());
 			});
@@ -225,8 +225,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField].ToDouble());
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue.ToDouble());
 
 				return (GetNoDataMessage());
 			});
@@ -290,8 +290,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField].ToDouble());
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue.ToDouble());
 
 				return (GetNoDataMessage());
 			});
@@ -354,8 +354,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField].ToDouble());
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue.ToDouble());
 
 				return (GetNoDataMessage());
 			});
@@ -418,8 +418,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField].ToDouble());
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue.ToDouble());
 
 				return (GetNoDataMessage());
 			});
@@ -485,8 +485,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField]);
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue);
 
 				return (GetNoDataMessage());
 			});
@@ -549,8 +549,8 @@ public class StockTradingsFull : Groups.Includes.Main
 				if (!string.IsNullOrEmpty(messageByTaskResultCode)) return (messageByTaskResultCode);
 				
 				Dictionary<string, string> udfResponse = taskResult.Data;
-				if (udfResponse != null && !string.IsNullOrEmpty(udfResponse[udfField]))
-					return (udfResponse[udfField]);
+				if (udfResponse != null && udfResponse.TryGetValue(udfField, out var dataValue) && !string.IsNullOrEmpty(dataValue))
+					return (dataValue);
 
 				return (GetNoDataMessage());
 			});

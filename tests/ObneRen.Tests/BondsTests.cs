@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -61,6 +62,28 @@ namespace ObneRen.Tests
             _excel.Session.MainAddIn.ClearCache();
             var log = _excel.LogDuring(() => Assert.Equal("В обращении", _excel.Calc(formula).Text));
             Assert.Contains("пакет из 1 операций", log);
+        }
+
+        [Fact]
+        public void AFailedAnswerIsAskedAgainAndTheFreshAnswerShown()
+        {
+            // While the data service stand-in cannot write its log, its package fails: the cell shows the
+            // server error, and the next calculation waits for the fresh answer instead of the failed one.
+            var formula = $"GalnerelBondName({Offer})";
+            var log = _excel.Session.MainAddIn.LogFilePath;
+            _excel.Session.MainAddIn.ClearCache();
+            File.Move(log, log + ".moved");
+            Directory.CreateDirectory(log);
+            try
+            {
+                Assert.Equal("Ошибка сервера", _excel.Calc(formula).Text);
+            }
+            finally
+            {
+                Directory.Delete(log);
+                File.Move(log + ".moved", log);
+            }
+            Assert.Equal("ГазПромФин 001Р-05", _excel.Calc(formula).Text);
         }
 
         [Fact]

@@ -216,9 +216,10 @@ namespace ObneRen.Groups.Includes
             if (data != null)
             {
                 // A stored result with a non-success code is not returned; the request is queued
-                // again below.
+                // again below and the fresh answer is awaited.
                 if (data.Value.Code == ResultCodes.Success)
                     return ConvertToRestFuncResult(data.Value, resultCanBeNull);
+                data = null;
             }
 
             // попытка запуска асинхронной задачи
@@ -379,10 +380,14 @@ namespace ObneRen.Groups.Includes
         {
             switch (arg)
             {
-                // Accepts an int, a missing argument (giving defaultValue) or a numeric string.
-                // Anything else, including a double, returns false with 0.
+                // Accepts an int, a whole double (as Excel passes numbers), a missing argument
+                // (giving defaultValue) or a numeric string. Anything else returns false with 0.
                 case int intArg:
                     resultValue = intArg;
+                    return true;
+
+                case double doubleArg when doubleArg % 1 == 0 && doubleArg >= int.MinValue && doubleArg <= int.MaxValue:
+                    resultValue = (int)doubleArg;
                     return true;
 
                 case ExcelMissing _:

@@ -93,13 +93,14 @@ namespace ObneRen.Libs.TaskQueue
         static Result WaitForTaskResultCaching(Guid taskId)
         {
             while (true) {
-                if (_tasksCacheResult.ContainsKey(taskId)) {
-                    break;
+                lock (_tasksCacheResult) {
+                    if (_tasksCacheResult.TryGetValue(taskId, out var result)) {
+                        return result;
+                    }
                 }
                 // Polls every 100 ms until the first caller stores the result.
                 Thread.Sleep(100);
             }
-            return _tasksCacheResult[taskId];
         }
 
         static void StartPerformTasks()
@@ -134,15 +135,21 @@ namespace ObneRen.Libs.TaskQueue
                     if (hasException) {
                         Utils.GetInstance().GetLoggerInstance()
                               .Debug(@"Processing: задача не была решена, произошла ошибка(и) в ходе решения - " + taskId, "TaskQueue");
-                        _tasksWithStatusErrorFinded.Add(taskId);                        
+                        lock (_tasksWithStatusCompleted) {
+                            _tasksWithStatusErrorFinded.Add(taskId);
+                        }
                     } else if (task.Result == null) {
                         Utils.GetInstance().GetLoggerInstance()
                               .Debug(@"Processing: задача не была решена, время на решение закончилось - " + taskId, "TaskQueue");
-                        _tasksWithStatusTimeoutExceeded.Add(taskId);
+                        lock (_tasksWithStatusCompleted) {
+                            _tasksWithStatusTimeoutExceeded.Add(taskId);
+                        }
                     } else {
                         Utils.GetInstance().GetLoggerInstance()
                             .Debug(@"Processing: задача решена успешно - " + taskId, "TaskQueue");
-                        _tasksWithStatusCompleted.Add(taskId, task.Result);
+                        lock (_tasksWithStatusCompleted) {
+                            _tasksWithStatusCompleted.Add(taskId, task.Result);
+                        }
                     }                    
                 }
             }
@@ -190,9 +197,11 @@ namespace ObneRen.Libs.TaskQueue
 
         static void ClearSubsidiaryLists()
         {
-            _tasksWithStatusCompleted.Clear();
-            _tasksWithStatusTimeoutExceeded.Clear();
-            _tasksWithStatusErrorFinded.Clear();
+            lock (_tasksWithStatusCompleted) {
+                _tasksWithStatusCompleted.Clear();
+                _tasksWithStatusTimeoutExceeded.Clear();
+                _tasksWithStatusErrorFinded.Clear();
+            }
         }
 
         static Result FindTaskInCompletedList(Guid taskId)
@@ -202,36 +211,45 @@ namespace ObneRen.Libs.TaskQueue
             // Polls every 10 ms. If the queue becomes complete first, no status is found and the
             // result is Error.
             while (_taskQueue.IsCompleted == false) {
-                if (_tasksWithStatusTimeoutExceeded.Contains(taskId)
-                    || _tasksWithStatusErrorFinded.Contains(taskId)
-                    || _tasksWithStatusCompleted.ContainsKey(taskId)) {
-                    break;
+                lock (_tasksWithStatusCompleted) {
+                    if (_tasksWithStatusTimeoutExceeded.Contains(taskId)
+                        || _tasksWithStatusErrorFinded.Contains(taskId)
+                        || _tasksWithStatusCompleted.ContainsKey(taskId)) {
+                        break;
+                    }
                 }
                 Thread.Sleep(10);
             }
 
-            if (_tasksWithStatusCompleted.ContainsKey(taskId)) {
+            bool isCompleted;
+            object completedData;
+            lock (_tasksWithStatusCompleted) {
+                // Each status entry is removed once it has been read.
+                isCompleted = _tasksWithStatusCompleted.TryGetValue(taskId, out completedData);
+                _tasksWithStatusCompleted.Remove(taskId);
+            }
+            if (isCompleted) {
                 result.Code = ResultCodes.Success;
-                result.Data = _tasksWithStatusCompleted[taskId];
+                result.Data = completedData;
                 Utils.GetInstance().GetLoggerInstance()
                     .Debug(@"Было обнаружено успешное завершение у задачи:" + taskId, "TaskQueue");
-                // Each status entry is removed once it has been read.
-                _tasksWithStatusCompleted.Remove(taskId);
             } else {
-                if (_tasksWithStatusTimeoutExceeded.Contains(taskId)) {
-                    result.Code = ResultCodes.Timeout;
-                    Utils.GetInstance().GetLoggerInstance()
-                        .Debug(@"Было обнаружено завершение по таймауту у задачи:" + taskId, "TaskQueue");
-                    _tasksWithStatusTimeoutExceeded.Remove(taskId);
-                } else if (_tasksWithStatusErrorFinded.Contains(taskId)) {
-                    result.Code = ResultCodes.Error;
-                    Utils.GetInstance().GetLoggerInstance()
-                        .Debug(@"Было обнаружено завершение с ошибкой у задачи:" + taskId, "TaskQueue");
-                    _tasksWithStatusErrorFinded.Remove(taskId);
-                } else {
-                    result.Code = ResultCodes.Error;
-                    Utils.GetInstance().GetLoggerInstance()
-                        .Error(@"Не удалось найти задачу ни в одном из списков:" + taskId, "TaskQueue");
+                lock (_tasksWithStatusCompleted) {
+                    if (_tasksWithStatusTimeoutExceeded.Contains(taskId)) {
+                        result.Code = ResultCodes.Timeout;
+                        Utils.GetInstance().GetLoggerInstance()
+                            .Debug(@"Было обнаружено завершение по таймауту у задачи:" + taskId, "TaskQueue");
+                        _tasksWithStatusTimeoutExceeded.Remove(taskId);
+                    } else if (_tasksWithStatusErrorFinded.Contains(taskId)) {
+                        result.Code = ResultCodes.Error;
+                        Utils.GetInstance().GetLoggerInstance()
+                            .Debug(@"Было обнаружено завершение с ошибкой у задачи:" + taskId, "TaskQueue");
+                        _tasksWithStatusErrorFinded.Remove(taskId);
+                    } else {
+                        result.Code = ResultCodes.Error;
+                        Utils.GetInstance().GetLoggerInstance()
+                            .Error(@"Не удалось найти задачу ни в одном из списков:" + taskId, "TaskQueue");
+                    }
                 }
                 // After a failure or timeout the key is dropped, so the next call with that key
                 // runs a fresh task. After a success the key stays, and later callers reuse the

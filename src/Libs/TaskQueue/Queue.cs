@@ -31,7 +31,7 @@ namespace ObneRen.Libs.TaskQueue
 
         /// <summary>
         /// These outcome collections are filled by the worker; FindTaskInCompletedList removes each
-        /// entry once it has been read.
+        /// entry once it has been read. Both sides hold _lockCompletedTasks.
         /// </summary>
         private static readonly List<Guid> _listErrorTasks = new List<Guid>();
         private static readonly List<Guid> _listTimeoutTasks = new List<Guid>();
@@ -48,6 +48,7 @@ namespace ObneRen.Libs.TaskQueue
 
         private static readonly Object _lockTasksCacheId = new object();
         private static readonly Object _lockCachedResults = new object();
+        private static readonly Object _lockCompletedTasks = new object();
 
         /// <summary>
         /// Invoked on the worker thread after each task, for every outcome.
@@ -182,12 +183,15 @@ namespace ObneRen.Libs.TaskQueue
         {
             // Polls every 100 ms with no time limit, until the first caller for this key has
             // stored a result.
-            while (!_dicCachedResults.ContainsKey(taskId))
+            while (true)
             {
+                lock (_lockCachedResults)
+                {
+                    if (_dicCachedResults.TryGetValue(taskId, out var result))
+                        return result;
+                }
                 Thread.Sleep(100);
             }
-
-            return _dicCachedResults[taskId];
         }
 
         /// <summary>
@@ -232,21 +236,24 @@ namespace ObneRen.Libs.TaskQueue
                     if (isExceptionCatched)
                     {
                         Utils.GetInstance().LogDebug(text: $"Processing: задача \"{guid}\" не была решена", stage: STAGE);
-                        _listErrorTasks.Add(guid);
+                        lock (_lockCompletedTasks)
+                            _listErrorTasks.Add(guid);
                         resultCode = ResultCodes.Error;
                     }
                     // Если задача не была выполнена в отведенное время
                     else if (task.Result == null)
                     {
                         Utils.GetInstance().LogDebug(text: $"Processing: задача \"{guid}\" не была решена - время на решение закончилось", stage: STAGE);
-                        _listTimeoutTasks.Add(guid);
+                        lock (_lockCompletedTasks)
+                            _listTimeoutTasks.Add(guid);
                         resultCode = ResultCodes.Timeout;
                     }
                     else
                     {
                         Utils.GetInstance().LogDebug(text: $"Processing: задача \"{guid}\" решена успешно", stage: STAGE);
                         // Adding an id that is already present throws.
-                        _dicCompletedTasks.Add(guid, task.Result);
+                        lock (_lockCompletedTasks)
+                            _dicCompletedTasks.Add(guid, task.Result);
                         resultCode = ResultCodes.Success;
                         result = task.Result;
                     }
@@ -262,9 +269,12 @@ namespace ObneRen.Libs.TaskQueue
 
         private static void ClearSubsidiaryLists()
         {
-            _dicCompletedTasks.Clear();
-            _listTimeoutTasks.Clear();
-            _listErrorTasks.Clear();
+            lock (_lockCompletedTasks)
+            {
+                _dicCompletedTasks.Clear();
+                _listTimeoutTasks.Clear();
+                _listErrorTasks.Clear();
+            }
         }
 
         /// <summary>
@@ -279,41 +289,53 @@ namespace ObneRen.Libs.TaskQueue
             // only if the queue is marked complete.
             while (!_taskQueue.IsCompleted)
             {
-                if (_listTimeoutTasks.Contains(taskId) || _listErrorTasks.Contains(taskId) || _dicCompletedTasks.ContainsKey(taskId)) break;
+                lock (_lockCompletedTasks)
+                {
+                    if (_listTimeoutTasks.Contains(taskId) || _listErrorTasks.Contains(taskId) || _dicCompletedTasks.ContainsKey(taskId)) break;
+                }
                 Thread.Sleep(10);
             }
 
-            if (_dicCompletedTasks.ContainsKey(taskId))
+            bool isCompleted;
+            object completedData;
+            lock (_lockCompletedTasks)
+            {
+                isCompleted = _dicCompletedTasks.TryGetValue(taskId, out completedData);
+                _dicCompletedTasks.Remove(taskId);
+            }
+
+            if (isCompleted)
             {
                 result.Code = ResultCodes.Success;
-                result.Data = _dicCompletedTasks[taskId];
+                result.Data = completedData;
 
                 Utils.GetInstance().LogDebug(text: $"Было обнаружено успешное завершение у задачи \"{taskId}\"", stage: STAGE);
-
-                _dicCompletedTasks.Remove(taskId);
             }
             else
             {
-                if (_listTimeoutTasks.Contains(taskId))
+                lock (_lockCompletedTasks)
                 {
-                    result.Code = ResultCodes.Timeout;
+                    if (_listTimeoutTasks.Contains(taskId))
+                    {
+                        result.Code = ResultCodes.Timeout;
 
-                    Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение по таймауту у задачи \"{taskId}\"", stage: STAGE);
+                        Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение по таймауту у задачи \"{taskId}\"", stage: STAGE);
 
-                    _listTimeoutTasks.Remove(taskId);
-                }
-                else if (_listErrorTasks.Contains(taskId))
-                {
-                    result.Code = ResultCodes.Error;
+                        _listTimeoutTasks.Remove(taskId);
+                    }
+                    else if (_listErrorTasks.Contains(taskId))
+                    {
+                        result.Code = ResultCodes.Error;
 
-                    Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение с ошибкой у задачи \"{taskId}\"", stage: STAGE);
+                        Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение с ошибкой у задачи \"{taskId}\"", stage: STAGE);
 
-                    _listErrorTasks.Remove(taskId);
-                }
-                else
-                {
-                    result.Code = ResultCodes.Error;
-                    Utils.GetInstance().LogDebug(text: $"Не удалось найти задачу \"{taskId}\" ни в одном из списков", stage: STAGE);
+                        _listErrorTasks.Remove(taskId);
+                    }
+                    else
+                    {
+                        result.Code = ResultCodes.Error;
+                        Utils.GetInstance().LogDebug(text: $"Не удалось найти задачу \"{taskId}\" ни в одном из списков", stage: STAGE);
+                    }
                 }
 
                 // For a failed key the mapping is dropped, so the next call with that key enqueues
