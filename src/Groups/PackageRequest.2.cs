@@ -98,28 +98,24 @@ namespace ObneRen.Groups
         /// <returns></returns>
         internal static PackageResponseOperation GetDataNow(String cacheKey)
         {
-            // An entry is returned only while it is younger than _cacheLifeTime.
-            PackageDataCache cache;
+            // The check, the read and the removal of an expired entry happen under one lock, so a
+            // fresh entry stored meanwhile is not removed. An entry is returned only while it is
+            // younger than _cacheLifeTime.
             lock (_lockCacheResult)
             {
-                cacheResult.TryGetValue(cacheKey, out cache);
-            }
-            if (cache != null)
-            {
-                // CacheTime is set once for a whole batch. For example, an entry written at
-                // 10:00:00 is served until just before 10:15:00; at 10:15:00 or later it is
-                // removed, and null is returned.
-                if (DateTime.Now.Subtract(cache.CacheTime) < _cacheLifeTime)
-                {//Если разница между временем сейчас и временем выполнения запроса не больше срока кэширования, то возвращаем данные из кэша
-                    return cache.Result;
-                }
-                else
-                {//Если же кэш больше срока действия, то удаляем его
-                    lock (_lockCacheResult)
-                    {
+                if (cacheResult.TryGetValue(cacheKey, out PackageDataCache cache))
+                {
+                    // CacheTime is set once for a whole batch. For example, an entry written at
+                    // 10:00:00 is served until just before 10:15:00; at 10:15:00 or later it is
+                    // removed, and null is returned.
+                    if (DateTime.Now.Subtract(cache.CacheTime) < _cacheLifeTime)
+                    {//Если разница между временем сейчас и временем выполнения запроса не больше срока кэширования, то возвращаем данные из кэша
+                        return cache.Result;
+                    }
+                    else
+                    {//Если же кэш больше срока действия, то удаляем его
                         // After removal, a later AddToQueue with the same key queues a new
-                        // request. That key can then be added to cacheResult again without a
-                        // duplicate-key conflict.
+                        // request.
                         cacheResult.Remove(cacheKey);
                     }
                 }
