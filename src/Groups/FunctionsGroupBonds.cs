@@ -235,9 +235,9 @@ namespace ObneRen.Groups {
             // Both requests always run. g_spread is used when it yields a number and t_spread is
             // the fallback. If neither is numeric, the g_spread result (an error or no-data
             // answer) is returned.
-            object result = SendResultToExcel(RunRest(() => PackagedGetEmissionsEmissionTsquotesByPeriod(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "g_spread"), ConvertResultToDouble), true);
-            object result2 = SendResultToExcel(RunRest(() => PackagedGetEmissionsEmissionTsquotesByPeriod(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "t_spread"), ConvertResultToDouble), true);
-            if (result is double) return (double)result; else if (result2 is double) return (double)result2; else return result;
+            object gSpread = SendResultToExcel(RunRest(() => PackagedGetEmissionsEmissionTsquotesByPeriod(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "g_spread"), ConvertResultToDouble), true);
+            object tSpread = SendResultToExcel(RunRest(() => PackagedGetEmissionsEmissionTsquotesByPeriod(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "t_spread"), ConvertResultToDouble), true);
+            if (gSpread is double) return gSpread; else if (tSpread is double) return tSpread; else return gSpread;
         }
         [ExcelFunction(HelpTopic = "214")]
         public static object GalnerelMarketPrice2([ExcelArgument(Name = "BondID")] string bondId, [ExcelArgument(Name = "Date")] string date, [ExcelArgument(Name = "TradingFloorId")] int tradingFloorId) {
@@ -347,12 +347,12 @@ namespace ObneRen.Groups {
                 }
             }
             var bond_id = bondId.Trim();
-            var restRarams = new object[] { bond_id, tradingFloorId, pt };
+            var restParams = new object[] { bond_id, tradingFloorId, pt };
             var uri = "bondcalc/tsq_last_measures/" + udfField;
             // The id holds the resolved code pt, so "bid" and its matching number give the same
             // id.
             var id = string.Format("{0};{1};{2};{3}", uri, bond_id, tradingFloorId, pt);
-            return CallRestPackageFunction(callerName, uri, restRarams, id, resultCanBeNull: resultCanBeNull);
+            return CallRestPackageFunction(callerName, uri, restParams, id, resultCanBeNull: resultCanBeNull);
         }
 
         private static RestFuncResult PackagedGetEmissionsEmissionTsquotesByPeriod(string callerName, string bondId, string date, int tradingFloorId, string udfField) {
@@ -383,11 +383,11 @@ namespace ObneRen.Groups {
             string dateStr;
             Utils.TryDateFormat(dateValue, "yyyy-MM-dd", out dateStr);
             var bond_id = bondId.Trim();
-            var restRarams = new object[] { bond_id, dateStr };
+            var restParams = new object[] { bond_id, dateStr };
             var uri = "emissions/exchanges_with_price_by_date/" + udfField;
             var id = uri + ";" + bond_id + ";" + dateStr;
             // The id has the form "uri;bond;date", with the date already normalized.
-            return CallRestPackageFunction(callerName, uri, restRarams, id, resultCanBeNull: resultCanBeNull);
+            return CallRestPackageFunction(callerName, uri, restParams, id, resultCanBeNull: resultCanBeNull);
         }
 
         /// <summary>
