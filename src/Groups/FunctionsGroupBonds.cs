@@ -3,6 +3,7 @@ using System.Reflection;
 using ExcelDna.Integration;
 using GalnerelAddIn.Libs;
 using ObneRen.Groups.Includes;
+using ObneRen.Libs.Validators;
 
 
 namespace ObneRen.Groups {
@@ -227,11 +228,11 @@ namespace ObneRen.Groups {
         /// Floor 4 is the default, and an empty priceType selects the indicative price.
         /// </summary>
         [ExcelFunction(HelpTopic = "45")]
-        public static object GalnerelBondLastPriceDate([ExcelArgument(Name = "BondID")] string bondId, [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4, [ExcelArgument(Name = "PriceType", Description = "optional")] string priceType = null) {
+        public static object GalnerelBondLastPriceDate([ExcelArgument(Name = "BondID")] string bondId, [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID, [ExcelArgument(Name = "PriceType", Description = "optional")] string priceType = null) {
             return SendResultToExcel(RunRest(() => PackagedGetBondcalcTsqLastMeasures(MethodBase.GetCurrentMethod().Name, bondId, tradingFloorId, priceType, "freshest_value_date"), ConvertResultToDateTime, FormatCellAsDateTime), true);
         }
         [ExcelFunction(HelpTopic = "46")]
-        public static object GalnerelGSpread([ExcelArgument(Name = "BondID")] string bondId, [ExcelArgument(Name = "Date")] string date, [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+        public static object GalnerelGSpread([ExcelArgument(Name = "BondID")] string bondId, [ExcelArgument(Name = "Date")] string date, [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
             // Both requests always run. g_spread is used when it yields a number and t_spread is
             // the fallback. If neither is numeric, the g_spread result (an error or no-data
             // answer) is returned.
@@ -292,10 +293,10 @@ namespace ObneRen.Groups {
             // Values below 1, including 0, fall back to floor 4, the same floor the Excel
             // functions use as their default.
             if (tradingFloorId < 1) {
-                tradingFloorId = 4; //По умолчанию
+                tradingFloorId = DEFAULT_TRADING_FLOOR_ID; //По умолчанию
             }
             // Floor 593 answers NoData right here, before any request is made.
-            if (tradingFloorId == 593) { //временная проверка, т.к. пакет возвращает ошибку
+            if (tradingFloorId == (int) ETradingGround.Galnerel_Redemption) { //временная проверка, т.к. пакет возвращает ошибку
                 return new RestFuncResult(ERestFuncStatus.NoData);
             }
             // A numeric priceType is sent unchanged with no range check; int.TryParse accepts
