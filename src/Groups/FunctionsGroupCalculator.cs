@@ -163,12 +163,12 @@ namespace ObneRen.Groups {
 
             // This fallback costs a second request every time the first one does not succeed. Its
             // result is returned as is, with no further check.
-            var res2 = RunRest(
+            var tSpreadRes = RunRest(
                 () => { return PackagedGetBondcalcByRelCleanPrice(MethodBase.GetCurrentMethod().Name, bondId, price, date, "TSpread"); },
                 (r) => { return ConvertResultToDouble(r); }
             );
 
-            return SendResultToExcel(res2);
+            return SendResultToExcel(tSpreadRes);
         }
 
         // ========================================="=========================================

@@ -28,13 +28,13 @@ namespace ObneRen.Groups
 			{
 				return RestFuncResult.Error;
 			}
-			string code2 = code.Trim();
+			string trimmedCode = code.Trim();
 
-			object[] aParams = new object[] { code2 };
+			object[] aParams = new object[] { trimmedCode };
 			// udfField is only ever "id" or "type", so this names one of two endpoints.
 			string funcName = "instruments/find_typed_by_code/" + udfField;
 			// The code is trimmed before keying, so " ABC" and "ABC" share one cache entry.
-			string cacheKey = $"{funcName};{code2}";
+			string cacheKey = $"{funcName};{trimmedCode}";
 			return CallRestPackageFunction(callerName, funcName, aParams, cacheKey);
 		}
 	}
