@@ -4,7 +4,6 @@ using GalnerelAddIn.Libs;
 using ObneRen.Groups.Includes;
 using ExcelDna.Integration;
 using GalnerelAddIn;
-using ObneRen.Groups.Includes;
 
 namespace ObneRen.Groups
 {
