@@ -170,8 +170,8 @@ namespace ObneRen.Groups
             string methodFullName = "emitents/get_info_by_emission_code/" + udfField;
             // The name is built from the trimmed id, so " ABC" and "ABC" give the same parameters
             // and the same name.
-            string fullFuncName = methodFullName + ";" + bondIdTrimmed;
-            return CallRestPackageFunction(callerName, methodFullName, parameters, fullFuncName);
+            string cacheKey = methodFullName + ";" + bondIdTrimmed;
+            return CallRestPackageFunction(callerName, methodFullName, parameters, cacheKey);
         }
 
         private static RestFuncResult PackagedGetEmitentsLatestRatingByBondCode(string callerName, string bondId, string ratingAgencyId, string ratingScaleId, string udfField)
@@ -184,23 +184,23 @@ namespace ObneRen.Groups
             string ratingAgencyIdTrimmed = ratingAgencyId.Trim();
             object[] parameters;
             string methodFullName = "emitents/latest_rating_by_bond_code/" + udfField;
-            string fullFuncName;
+            string cacheKey;
 
             // A blank or whitespace-only scale counts as omitted, so the call carries only the
             // bond and agency, and the name has two parts instead of three.
             if (string.IsNullOrWhiteSpace(ratingScaleId))
             {
                 parameters = new object[] { bondIdTrimmed, ratingAgencyIdTrimmed };
-                fullFuncName = methodFullName + ";" + bondIdTrimmed + ";" + ratingAgencyIdTrimmed;
+                cacheKey = methodFullName + ";" + bondIdTrimmed + ";" + ratingAgencyIdTrimmed;
             }
             else
             {
                 string ratingScaleIdTrimmed = ratingScaleId.Trim();
                 parameters = new object[] { bondIdTrimmed, ratingAgencyIdTrimmed, ratingScaleIdTrimmed };
-                fullFuncName = methodFullName + ";" + bondIdTrimmed + ";" + ratingAgencyIdTrimmed + ";" + ratingScaleIdTrimmed;
+                cacheKey = methodFullName + ";" + bondIdTrimmed + ";" + ratingAgencyIdTrimmed + ";" + ratingScaleIdTrimmed;
             }
             
-            return CallRestPackageFunction(callerName, methodFullName, parameters, fullFuncName);
+            return CallRestPackageFunction(callerName, methodFullName, parameters, cacheKey);
         }
 
         private static RestFuncResult PackagedGetFinReports(string callerName, string emitentId, string date, string funcName, string udfField)
@@ -217,8 +217,8 @@ namespace ObneRen.Groups
             object[] parameters = { emitentIdTrimmed, dateString };
             // For example, code 1110 gives "fin_reports/rsbu_balance/1110".
             string methodFullName = "fin_reports/" + funcName + "/" + udfField;
-            string fullFuncName = methodFullName + ";" + emitentId + ";" + dateString;
-            return CallRestPackageFunction(callerName, methodFullName, parameters, fullFuncName);
+            string cacheKey = methodFullName + ";" + emitentId + ";" + dateString;
+            return CallRestPackageFunction(callerName, methodFullName, parameters, cacheKey);
         }
 
         #endregion
