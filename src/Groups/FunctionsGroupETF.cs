@@ -237,13 +237,13 @@ namespace ObneRen.Groups
             // share one cache entry.
             string securityId = etfId.Trim();
             object[] dataSourceFunctionParams = new object[] { securityId, formattedDate };
-            // The field is part of cacheItemName, so nav and nav_usd for the same fund and day are
+            // The field is part of dataSourceFunction, so nav and nav_usd for the same fund and day are
             // cached apart. Example: field nav, fund ABC and a date parsed as 11 August 2015 give
             // id "exchange_traded_funds/nav/nav;ABC;2015-08-11".
-            string cacheItemName = "exchange_traded_funds/nav/" + udfField;
-            string id = string.Format("{0};{1};{2}", cacheItemName, securityId, formattedDate);
+            string dataSourceFunction = "exchange_traded_funds/nav/" + udfField;
+            string id = string.Format("{0};{1};{2}", dataSourceFunction, securityId, formattedDate);
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
         #endregion
 
@@ -269,12 +269,12 @@ namespace ObneRen.Groups
             // Request parameters go in the order security, floor, date, and the cache id follows
             // the same order.
             object[] dataSourceFunctionParams = new object[] { securityId, tradingFloorId, formattedDate };
-            string cacheItemName = "exchange_traded_funds/quotes/" + udfField;
+            string dataSourceFunction = "exchange_traded_funds/quotes/" + udfField;
             // The floor id is part of the cache key, so quotes from different venues for the same
             // fund and day do not overwrite each other.
-            string id = string.Format("{0};{1};{2};{3}", cacheItemName, securityId, tradingFloorId, formattedDate);
+            string id = string.Format("{0};{1};{2};{3}", dataSourceFunction, securityId, tradingFloorId, formattedDate);
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
         #endregion
 
@@ -292,10 +292,10 @@ namespace ObneRen.Groups
 
             string securityId = etfId.Trim();
             object[] dataSourceFunctionParams = new object[] { securityId };
-            string cacheItemName = "exchange_traded_funds/share_class_information/" + udfField;
-            string id = cacheItemName + ";" + securityId;
+            string dataSourceFunction = "exchange_traded_funds/share_class_information/" + udfField;
+            string id = dataSourceFunction + ";" + securityId;
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
         #endregion
 
@@ -323,12 +323,12 @@ namespace ObneRen.Groups
 
             string securityId = etfId.Trim();
             object[] dataSourceFunctionParams = new object[] { securityId, formattedDate, formattedDateRule };
-            string cacheItemName = "exchange_traded_funds/eft_share_classes_dividends_ondate/" + udfField;
+            string dataSourceFunction = "exchange_traded_funds/eft_share_classes_dividends_ondate/" + udfField;
             // The rule is part of the cache id, so the same fund and date under different rules
             // are cached separately.
-            string id = string.Format("{0};{1};{2};{3}", cacheItemName, securityId, formattedDate, formattedDateRule);
+            string id = string.Format("{0};{1};{2};{3}", dataSourceFunction, securityId, formattedDate, formattedDateRule);
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
         #endregion
 
@@ -345,10 +345,10 @@ namespace ObneRen.Groups
 
             string securityId = etfId.Trim();
             object[] dataSourceFunctionParams = new object[] { securityId };
-            string cacheItemName = "exchange_traded_funds/share_classes_main_trading_ground/" + udfField;
-            string id = cacheItemName + ";" + securityId;
+            string dataSourceFunction = "exchange_traded_funds/share_classes_main_trading_ground/" + udfField;
+            string id = dataSourceFunction + ";" + securityId;
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
         #endregion
     }

@@ -118,10 +118,10 @@ namespace ObneRen.Groups
             // with a date of 11 August 2015 gives "indexes/value/GalnerelIndexValue;5;2015-08-11".
             // The two are cached apart.
             object[] dataSourceFunctionParams = string.IsNullOrWhiteSpace(date) ? new object[] { indexId } : new object[] { indexId, formattedDate };
-            string cacheItemName = "indexes/value/" + udfField;
-            string id = string.IsNullOrWhiteSpace(date) ? string.Format("{0};{1}", cacheItemName, indexId) : string.Format("{0};{1};{2}", cacheItemName, indexId, formattedDate);
+            string dataSourceFunction = "indexes/value/" + udfField;
+            string id = string.IsNullOrWhiteSpace(date) ? string.Format("{0};{1}", dataSourceFunction, indexId) : string.Format("{0};{1};{2}", dataSourceFunction, indexId, formattedDate);
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
 
         static RestFuncResult PackagedGetIndexesItem(string callerName, int indexId, string udfField, string additional = null)
@@ -129,10 +129,10 @@ namespace ObneRen.Groups
             // additional goes into the request but not into the cache id. Calls for the same field
             // and index that differ only in additional therefore share one cached value.
             object[] dataSourceFunctionParams = string.IsNullOrEmpty(additional) ? new object[] { indexId } : new object[] { indexId, additional };
-            string cacheItemName = "indexes/item/" + udfField;
-            string id = string.Format("{0};{1}", cacheItemName, indexId);
+            string dataSourceFunction = "indexes/item/" + udfField;
+            string id = string.Format("{0};{1}", dataSourceFunction, indexId);
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
 
         /// <summary>
@@ -196,10 +196,10 @@ namespace ObneRen.Groups
             // "indexes/index_quotes/close" and id
             // "indexes/index_quotes/close;5;7;last;2015-08-11".
             string udfField = formattedQuoteType == "last" ? "close" : formattedQuoteType;
-            string cacheItemName = "indexes/index_quotes/" + udfField;
-            string id = string.Format("{0};{1};{2};{3};{4}", cacheItemName, indexId, emitentId, formattedQuoteType, formattedDate);
+            string dataSourceFunction = "indexes/index_quotes/" + udfField;
+            string id = string.Format("{0};{1};{2};{3};{4}", dataSourceFunction, indexId, emitentId, formattedQuoteType, formattedDate);
 
-            return CallRestPackageFunction(callerName, cacheItemName, dataSourceFunctionParams, id);
+            return CallRestPackageFunction(callerName, dataSourceFunction, dataSourceFunctionParams, id);
         }
         #endregion
     }
