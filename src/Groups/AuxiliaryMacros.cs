@@ -79,10 +79,10 @@ namespace ObneRen.Groups {
 					ExcelAsyncUtil.QueueAsMacro(() => {
 						// The reference is turned into A1 text that includes the sheet, so the COM
 						// Range lookup finds the same cell.
-						string formulaTextA1 = (string) XlCall.Excel(XlCall.xlfReftext, callerReference, true);
+						string cellAddress = (string) XlCall.Excel(XlCall.xlfReftext, callerReference, true);
 
 						dynamic app = ExcelDnaUtil.Application;
-						Range xlCell = app.Range[formulaTextA1];
+						Range xlCell = app.Range[cellAddress];
 						// The format is written only when it differs, so recalculating the formula
 						// does not repeat the COM write.
 						if (xlCell.NumberFormatLocal != desiredFormat) {
