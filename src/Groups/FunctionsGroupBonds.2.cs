@@ -343,9 +343,9 @@ namespace ObneRen.Groups
         /// </summary>
         private static object RestGetEmissionId(string callerName, string bondId, string udfField, Func<string, object> funcConvert = null, Action<object> funcFormat = null)
         {
-            var response = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (response != String.Empty)
-                return response;
+            var notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
+                return notAuthorizedMessage;
 
             var param = new object[] { bondId };
             var cacheKey = bondId;
@@ -368,9 +368,9 @@ namespace ObneRen.Groups
         /// </summary>
         private static object RestGetEmissionTsquotesByPeriod(string callerName, int emissionId, string date, int tradingFloorId, string udfField, Func<string, object> funcConvert = null, Action<object> funcFormat = null)
         {
-            var response = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (response != String.Empty)
-                return response;
+            var notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
+                return notAuthorizedMessage;
 
             var param = new object[] { emissionId, date, tradingFloorId };
             var cacheKey = string.Format("{0};{1};{2}", emissionId, date, tradingFloorId);
@@ -399,9 +399,9 @@ namespace ObneRen.Groups
         {
             // The function wizard and unauthorized sessions get a message instead of a service
             // call, checked before argument validation.
-            var bondIdNotAuthMsg = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (bondIdNotAuthMsg != String.Empty)
-                return bondIdNotAuthMsg;
+            var notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
+                return notAuthorizedMessage;
 
             // Blank or whitespace-only identifiers return #VALUE! without calling the service.
             if (string.IsNullOrWhiteSpace(bondId))
@@ -430,9 +430,9 @@ namespace ObneRen.Groups
             string callerName, string bondId, int tradingFloorId, string priceType, string udfField, Func<string, object> funcConvert = null, Action<object> funcFormat = null,
             bool resultCanBeNull = false)
         {
-            var bondIdNotAuthMsg = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (bondIdNotAuthMsg != String.Empty)
-                return bondIdNotAuthMsg;
+            var notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
+                return notAuthorizedMessage;
 
             if (string.IsNullOrWhiteSpace(bondId))
             {
