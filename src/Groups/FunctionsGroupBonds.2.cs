@@ -293,7 +293,7 @@ namespace ObneRen.Groups
         [ExcelFunction(HelpTopic = "135")]
         public static object GalnerelBondLastPriceDate(
             [ExcelArgument(Name = "BondID")]string bondId,
-            [ExcelArgument(Name = "TradingFloorId", Description = "optional")]int tradingFloorId = 4,
+            [ExcelArgument(Name = "TradingFloorId", Description = "optional")]int tradingFloorId = DEFAULT_TRADING_FLOOR_ID,
             [ExcelArgument(Name = "PriceType", Description = "optional")]string priceType = "")
         {
             // Missing arguments take their defaults here: floor 4 and an empty price type, which
@@ -305,7 +305,7 @@ namespace ObneRen.Groups
         public static object GalnerelGSpread(
             [ExcelArgument(Name = "BondID")]string bondId,
             [ExcelArgument(Name = "Date")]string date,
-            [ExcelArgument(Name = "TradingFloorId", Description = "optional")]int tradingFloorId = 4)
+            [ExcelArgument(Name = "TradingFloorId", Description = "optional")]int tradingFloorId = DEFAULT_TRADING_FLOOR_ID)
         {
             // The date must convert to the MySQL date form used in the cache key and the request;
             // anything unparseable yields #VALUE! before any service call.
@@ -443,7 +443,7 @@ namespace ObneRen.Groups
             // functions.
             if (tradingFloorId < 1)
             {
-                tradingFloorId = 4;
+                tradingFloorId = DEFAULT_TRADING_FLOOR_ID;
             }
 
             const int optionGreyMarket = 593;
@@ -462,44 +462,44 @@ namespace ObneRen.Groups
                 if (string.IsNullOrEmpty(priceType))
                 {
                     // An empty priceType defaults to 5, the same number as "indicative".
-                    pricetypeNum = 5;
+                    pricetypeNum = (int)TsqLastMeasuresPriceTypes.Indicative;
                 }
                 else
                 {
                     switch (priceType.Trim().ToLower())
                     {
                         case "bid":
-                            pricetypeNum = 1;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.BuyPrice;
                             break;
                         case "ask":
-                            pricetypeNum = 2;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.OfferPrice;
                             break;
                         case "open":
-                            pricetypeNum = 3;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.OpenPrice;
                             break;
                         case "close":
-                            pricetypeNum = 4;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.ClosePrice;
                             break;
                         case "indicative":
-                            pricetypeNum = 5;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.Indicative;
                             break;
                         case "last":
-                            pricetypeNum = 6;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.LastPrice;
                             break;
                         case "min":
-                            pricetypeNum = 7;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.MinPrice;
                             break;
                         case "max":
-                            pricetypeNum = 8;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.MaxPrice;
                             break;
                         case "average":
-                            pricetypeNum = 9;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.AveragePrice;
                             break;
                         case "market":
-                            pricetypeNum = 10;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.MarketPrice;
                             break;
                         case "admitted":
-                            pricetypeNum = 11;
+                            pricetypeNum = (int)TsqLastMeasuresPriceTypes.AdmittedQuote;
                             break;
                         default:
                             {
