@@ -15,19 +15,19 @@ namespace ObneRen.Groups
         {
             // The caller name comes from reflection so it always matches the exported function
             // name.
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelMaturityDate", (ConvertResultToDateTime), (FormatCellAsDateTime), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelMaturityDate", ConvertResultToDateTime, FormatCellAsDateTime, false);
         }
 
         [ExcelFunction(HelpTopic = "2")]
         public static object GalnerelCallDate([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelCallDate", (ConvertResultToDateTime), (FormatCellAsDateTime), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelCallDate", ConvertResultToDateTime, FormatCellAsDateTime, false);
         }
 
         [ExcelFunction(HelpTopic = "3")]
         public static object GalnerelPutDate([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelPutDate", (ConvertResultToDateTime), (FormatCellAsDateTime), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelPutDate", ConvertResultToDateTime, FormatCellAsDateTime, false);
         }
 
         [ExcelFunction(HelpTopic = "4")]
@@ -35,25 +35,25 @@ namespace ObneRen.Groups
         {
             // The service field names below keep their own spelling, which must match the service
             // path exactly; the function name is not used to build it.
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelCurrentCuponRate", (ConvertResultToDouble), null, false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelCurrentCuponRate", ConvertResultToDouble, null, false);
         }
 
         [ExcelFunction(HelpTopic = "17")]
         public static object GalnerelNominal([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelNominalNew", (ConvertResultToDouble), null, false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelNominalNew", ConvertResultToDouble, null, false);
         }
 
         [ExcelFunction(HelpTopic = "19")]
         public static object GalnerelAmount([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelPlacedVolumeNew", (ConvertResultToDouble), (FormatCellAsIntNumeric), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelPlacedVolumeNew", ConvertResultToDouble, FormatCellAsIntNumeric, false);
         }
 
         [ExcelFunction(HelpTopic = "20")]
         public static object GalnerelOutstandingFaceValueAmount([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelOutstandingFaceValueAmount", (ConvertResultToDouble), null, false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelOutstandingFaceValueAmount", ConvertResultToDouble, null, false);
         }
 
         [ExcelFunction(HelpTopic = "31")]
@@ -65,7 +65,7 @@ namespace ObneRen.Groups
         [ExcelFunction(HelpTopic = "32")]
         public static object GalnerelPaymentsNumber([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelPaymentsNumber", (ConvertResultToDouble), null, false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelPaymentsNumber", ConvertResultToDouble, null, false);
         }
 
         [ExcelFunction(HelpTopic = "61")]
@@ -77,7 +77,7 @@ namespace ObneRen.Groups
         [ExcelFunction(HelpTopic = "84")]
         public static object GalnerelPlacementDate([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelDateOfPlacing", (ConvertResultToDateTime), (FormatCellAsDateTime), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelDateOfPlacing", ConvertResultToDateTime, FormatCellAsDateTime, false);
         }
 
         [ExcelFunction(HelpTopic = "85")]
@@ -162,7 +162,7 @@ namespace ObneRen.Groups
         [ExcelFunction(HelpTopic = "102")]
         public static object GalnerelCouponPeriod([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelCuponPeriod", null, (FormatCellAsIntNumeric), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelCuponPeriod", null, FormatCellAsIntNumeric, false);
         }
 
         [ExcelFunction(HelpTopic = "103")]
@@ -236,7 +236,7 @@ namespace ObneRen.Groups
         [ExcelFunction(HelpTopic = "114")]
         public static object GalnerelRegistrationDate([ExcelArgument(Name = "BondID")]string bondId)
         {
-            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelRegistrationDate", (ConvertResultToDateTime), (FormatCellAsDateTime), false);
+            return RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelRegistrationDate", ConvertResultToDateTime, FormatCellAsDateTime, false);
         }
 
         [ExcelFunction(HelpTopic = "124")]
@@ -266,7 +266,7 @@ namespace ObneRen.Groups
         [ExcelFunction(HelpTopic = "128")]
         public static object GalnerelMargin([ExcelArgument(Name = "BondID")]string bondId)
         {
-            var result = RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelMargin", (ConvertResultToDouble), null, false);
+            var result = RestGetUdfBondPropsCurrent(MethodBase.GetCurrentMethod().Name, bondId, "GalnerelMargin", ConvertResultToDouble, null, false);
 
             if (result != null)
             {
@@ -298,7 +298,7 @@ namespace ObneRen.Groups
         {
             // Missing arguments take their defaults here: floor 4 and an empty price type, which
             // becomes type 5.
-            return RestGetTsqLastMeasures(MethodBase.GetCurrentMethod().Name, bondId, tradingFloorId, priceType, "freshest_value_date", (ConvertResultToDateTime), (FormatCellAsDateTime), false);
+            return RestGetTsqLastMeasures(MethodBase.GetCurrentMethod().Name, bondId, tradingFloorId, priceType, "freshest_value_date", ConvertResultToDateTime, FormatCellAsDateTime, false);
         }
 
         [ExcelFunction(HelpTopic = "143")]
@@ -327,8 +327,7 @@ namespace ObneRen.Groups
                 idResult = RestGetEmissionTsquotesByPeriod(callerName, emissionId, dateMysql, tradingFloorId, "g_spread|t_spread", ConvertResultToDouble);
                 if (idResult is double)
                 {
-                    var result = (double)idResult;
-                    return result;
+                    return (double)idResult;
                 }
             }
 
