@@ -445,10 +445,10 @@ namespace ObneRen.Groups
                 tradingFloorId = DEFAULT_TRADING_FLOOR_ID;
             }
 
-            const int optionGreyMarket = 593;
+            const int redemptionFloorId = 593;
 
             // This floor is answered with the no-data message and never requested.
-            if (tradingFloorId == optionGreyMarket)
+            if (tradingFloorId == redemptionFloorId)
             {
                 return GetNoDataMessage();
             }
