@@ -545,23 +545,23 @@ namespace ObneRen.Groups {
       if (inFunctionWizardOrNotAuthorized != string.Empty) return inFunctionWizardOrNotAuthorized;
       // A blank or whitespace-only bond id fails here, before Trim is called.
       if (string.IsNullOrWhiteSpace(bondId)) return ExcelError.ExcelErrorValue;
-      var bondIdName = bondId.Trim();
-      var dateName = GalnerelAddIn.Libs.Utils.ParseAsDateTimeToMySqlFormat(date.Trim());
+      var trimmedBondId = bondId.Trim();
+      var dateInMySqlFormat = GalnerelAddIn.Libs.Utils.ParseAsDateTimeToMySqlFormat(date.Trim());
       // An unparseable date is an error for quotes. Unlike schedule properties, there is no
       // fallback to today.
-      if (string.IsNullOrEmpty(dateName)) return ExcelError.ExcelErrorValue;
+      if (string.IsNullOrEmpty(dateInMySqlFormat)) return ExcelError.ExcelErrorValue;
       // Any id below 1 becomes 4, the same value as the optional parameter's default. So
       // =F(id,date) and =F(id,date,0) build the same cache key, for example ";4;".
       if (tradingFloorId < 1) tradingFloorId = 4;
       // Venue 593 gets the no-data message before any request is made or cached. This check runs
       // after the default substitution above, so an input of 0 or below can never reach it.
       if (tradingFloorId == 593) return GetNoDataMessage();
-      var parameters = new object[] {bondIdName, tradingFloorId, dateName};
+      var parameters = new object[] {trimmedBondId, tradingFloorId, dateInMySqlFormat};
       // The key holds the field, the trimmed bond id, the final venue id and the normalized date.
       // Two cells that differ only by spaces or by date spelling therefore share one cache entry.
       // Dropping any part of the key would let different functions or venues read each other's
       // values.
-      var key = $"bondcalc/udf_bond_tsq/{udfField};{bondIdName};{tradingFloorId};{dateName}";
+      var key = $"bondcalc/udf_bond_tsq/{udfField};{trimmedBondId};{tradingFloorId};{dateInMySqlFormat}";
       var result = CallRestPackageFunction(callerName, $"bondcalc/udf_bond_tsq/{udfField}", parameters, key, funcConvert, false);
       // Formatting runs on whatever came back, including error values and messages. The formatter
       // receives the result but cannot replace it.
@@ -600,14 +600,14 @@ namespace ObneRen.Groups {
         CacheRegions.BondTsqRt,
         udfField,
        () => {
-          var resObj = ObneRen.Libs.Com.Utils.GetInstance().GetRestBondCalcInstance();
+          var bondCalc = ObneRen.Libs.Com.Utils.GetInstance().GetRestBondCalcInstance();
           // The shared timeout is reapplied on every call, because the client instance comes from
           // a shared source.
           var timeout = ConnectionTimeout; 
-          resObj.ConnectionTimeout = timeout;
+          bondCalc.ConnectionTimeout = timeout;
           // The response is cast to the REST Response type through object, which throws at run
           // time if the client returns another type.
-          var executedQueryResult = (GalnerelAddIn.REST.Helpers.Response) (object) resObj.UdfBondTsqRt(bondId, tradingFloorId);
+          var executedQueryResult = (GalnerelAddIn.REST.Helpers.Response) (object) bondCalc.UdfBondTsqRt(bondId, tradingFloorId);
           // The whole row is reduced to the real-time field list, so every field reading this
           // cache entry must appear in that list.
           return PrepareData(executedQueryResult, RequestFields.LIST_FIELDS_UDF_BOND_TSQ_RT);
@@ -635,14 +635,14 @@ namespace ObneRen.Groups {
       var inFunctionWizardOrNotAuthorized = GetInFunctionWizardOrNotAuthorizedMessage();
       if (inFunctionWizardOrNotAuthorized != string.Empty) return inFunctionWizardOrNotAuthorized;
       if (string.IsNullOrWhiteSpace(bondId)) return ExcelError.ExcelErrorValue;
-      var bondIdName = bondId.Trim();
-      var parsedStringName = GalnerelAddIn.Libs.Utils.ParseAsDateTimeToMySqlFormat(date.Trim());
+      var trimmedBondId = bondId.Trim();
+      var dateInMySqlFormat = GalnerelAddIn.Libs.Utils.ParseAsDateTimeToMySqlFormat(date.Trim());
       // An empty or unparseable date falls back to the current time, so the date argument really
       // is optional here. The key then carries that computed date, and results stay cached under
       // it.
-      if (string.IsNullOrEmpty(parsedStringName)) parsedStringName = GalnerelAddIn.Libs.Utils.DateTimeToMySqlFormat(DateTime.Now);
-      var parameters = new object[] {bondIdName, parsedStringName};
-      var key = $"bondcalc/udf_bond_props_on_date/{udfField};{bondIdName};{parsedStringName}";
+      if (string.IsNullOrEmpty(dateInMySqlFormat)) dateInMySqlFormat = GalnerelAddIn.Libs.Utils.DateTimeToMySqlFormat(DateTime.Now);
+      var parameters = new object[] {trimmedBondId, dateInMySqlFormat};
+      var key = $"bondcalc/udf_bond_props_on_date/{udfField};{trimmedBondId};{dateInMySqlFormat}";
       var result = CallRestPackageFunction(callerName, $"bondcalc/udf_bond_props_on_date/{udfField}", parameters, key, funcConvert, false);
       funcFormat?.Invoke(result);
       return result;
@@ -674,11 +674,11 @@ namespace ObneRen.Groups {
         CacheRegions.TradingGrounds,
         udfField,
         () => {
-          var resObj = ObneRen.Libs.Com.Utils.GetInstance().GetRestDictionaryInstance();
+          var dictionary = ObneRen.Libs.Com.Utils.GetInstance().GetRestDictionaryInstance();
           var timeout = ConnectionTimeout;
-          resObj.ConnectionTimeout = timeout;
+          dictionary.ConnectionTimeout = timeout;
          
-          var executedQueryResultOrErrorMessages = resObj.GetTradingGrounds();
+          var executedQueryResultOrErrorMessages = dictionary.GetTradingGrounds();
           var grounds = new Dictionary<string, string>();
           // Dictionary.Add throws if the service returns the same id twice. It also relies on
           // every item having both "id" and "name".
