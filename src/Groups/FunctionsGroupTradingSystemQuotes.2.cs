@@ -603,8 +603,7 @@ namespace ObneRen.Groups {
           var bondCalc = ObneRen.Libs.Com.Utils.GetInstance().GetRestBondCalcInstance();
           // The shared timeout is reapplied on every call, because the client instance comes from
           // a shared source.
-          var timeout = ConnectionTimeout; 
-          bondCalc.ConnectionTimeout = timeout;
+          bondCalc.ConnectionTimeout = ConnectionTimeout;
           // The response is cast to the REST Response type through object, which throws at run
           // time if the client returns another type.
           var executedQueryResult = (GalnerelAddIn.REST.Helpers.Response) (object) bondCalc.UdfBondTsqRt(bondId, tradingFloorId);
@@ -675,8 +674,7 @@ namespace ObneRen.Groups {
         udfField,
         () => {
           var dictionary = ObneRen.Libs.Com.Utils.GetInstance().GetRestDictionaryInstance();
-          var timeout = ConnectionTimeout;
-          dictionary.ConnectionTimeout = timeout;
+          dictionary.ConnectionTimeout = ConnectionTimeout;
          
           var executedQueryResultOrErrorMessages = dictionary.GetTradingGrounds();
           var grounds = new Dictionary<string, string>();
