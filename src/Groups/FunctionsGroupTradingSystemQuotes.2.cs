@@ -3,6 +3,7 @@
 using GalnerelAddIn.Libs;
 using GalnerelAddIn.REST.Includes;
 using ObneRen.Libs.Com;
+using ObneRen.Libs.Validators;
 using ExcelDna.Integration;
 using System;
 using System.Collections.Generic;
@@ -26,7 +27,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       // Price and volume functions wrap the result so a zero shows as no data instead of 0.
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelAskPrice", ConvertResultToDouble));
     }
@@ -37,7 +38,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       // Yields are not wrapped, so a yield of exactly zero stays visible as 0%.
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelAskYTP", ConvertResultToDouble, FormatCellAsPercent);
       return result;
@@ -49,7 +50,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelAskYTM", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -60,7 +61,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelBidPrice", ConvertResultToDouble));
     }
 
@@ -70,7 +71,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelBidYTP", ConvertResultToDouble, FormatCellAsPercent);
     }
 
@@ -80,7 +81,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelBidYTM", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -91,7 +92,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelIndicativePrice", ConvertResultToDouble));
     }
 
@@ -101,7 +102,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelAvgPrice", ConvertResultToDouble));
     }
 
@@ -111,7 +112,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelIndicativePriceYTP", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -122,7 +123,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelIndicativePriceYTM", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -133,7 +134,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       // Durations are plain numbers: no percent format and no zero replacement.
       return RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelDurationToCallPut", ConvertResultToDouble);
     }
@@ -144,7 +145,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelDuration", ConvertResultToDouble);
     }
 
@@ -154,7 +155,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelLastPrice", ConvertResultToDouble));
     }
 
@@ -164,7 +165,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelLastYTP", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -175,7 +176,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelLastYTM", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -186,7 +187,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelClosePrice", ConvertResultToDouble));
     }
 
@@ -196,7 +197,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelCloseYTP", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -207,7 +208,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       var result = RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelCloseYTM", ConvertResultToDouble, FormatCellAsPercent);
       return result;
     }
@@ -218,7 +219,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelTradingVolume", ConvertResultToDouble));
     }
 
@@ -228,7 +229,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       // The deal count is converted to an integer and given an integer cell format.
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelDealsNumber", ConvertResultToInt, FormatCellAsIntNumeric));
     }
@@ -252,7 +253,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       // The indicative current yield is shown as a percent, and a zero is kept.
       return RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelIndicativeCY", ConvertResultToDouble, FormatCellAsPercent);
     }
@@ -276,7 +277,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelMinPrice", ConvertResultToDouble));
     }
 
@@ -286,7 +287,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelMaxPrice", ConvertResultToDouble));
     }
 
@@ -296,7 +297,7 @@ namespace ObneRen.Groups {
       [ExcelArgument(Name = "BondID")] string bondId,
       [ExcelArgument(Name = "Date")]
       string date,
-      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = 4) {
+      [ExcelArgument(Name = "TradingFloorId", Description = "optional")] int tradingFloorId = DEFAULT_TRADING_FLOOR_ID) {
       return ShowNoDataIfZero(RestUdfBondTsq(MethodBase.GetCurrentMethod().Name, bondId, date, tradingFloorId, "GalnerelOpenPrice", ConvertResultToDouble));
     }
 
@@ -552,10 +553,10 @@ namespace ObneRen.Groups {
       if (string.IsNullOrEmpty(dateInMySqlFormat)) return ExcelError.ExcelErrorValue;
       // Any id below 1 becomes 4, the same value as the optional parameter's default. So
       // =F(id,date) and =F(id,date,0) build the same cache key, for example ";4;".
-      if (tradingFloorId < 1) tradingFloorId = 4;
+      if (tradingFloorId < 1) tradingFloorId = DEFAULT_TRADING_FLOOR_ID;
       // Venue 593 gets the no-data message before any request is made or cached. This check runs
       // after the default substitution above, so an input of 0 or below can never reach it.
-      if (tradingFloorId == 593) return GetNoDataMessage();
+      if (tradingFloorId == (int) ETradingGround.Galnerel_Redemption) return GetNoDataMessage();
       var parameters = new object[] {trimmedBondId, tradingFloorId, dateInMySqlFormat};
       // The key holds the field, the trimmed bond id, the final venue id and the normalized date.
       // Two cells that differ only by spaces or by date spelling therefore share one cache entry.
@@ -586,7 +587,7 @@ namespace ObneRen.Groups {
       bondId = bondId.Trim();
       // Same venue 593 short-circuit as the udf_bond_tsq helper, but there is no default
       // substitution here. An id of 0 or below is sent to the service as given.
-      if (tradingFloorId == 593) return GetNoDataMessage();
+      if (tradingFloorId == (int) ETradingGround.Galnerel_Redemption) return GetNoDataMessage();
       var parameters = new object[] { bondId, tradingFloorId };
       // This key has no field name and uses the trimmed bond id. Entries are separated by the
       // BondTsqRt region, and udfField is passed separately, so one fetched row serves every
