@@ -147,10 +147,10 @@ namespace ObneRen.Groups
         {
             // The wizard or not-authorized message takes priority and is returned as text instead
             // of a value.
-            String messWIFWIMessage = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (messWIFWIMessage != String.Empty)
+            String notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
             {
-                return messWIFWIMessage;
+                return notAuthorizedMessage;
             }
 
             // Checked before Trim, so an ID made only of spaces passes this check and is sent as
@@ -225,10 +225,10 @@ namespace ObneRen.Groups
         /// <param name="funcFormat">Функция форматирования ячейки</param>
         private static Object RestGetUdfStockLastPrice(String callerName, String stockId, Int32 tradingFloorId, String udfField, Func<String, Object> funcConvert = null, Action<Object> funcFormat = null)
         {
-            String messWIFWIMessage = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (messWIFWIMessage != String.Empty)
+            String notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
             {
-                return messWIFWIMessage;
+                return notAuthorizedMessage;
             }
 
             // Here the stockId is not trimmed, so surrounding spaces become part of both the
@@ -275,10 +275,10 @@ namespace ObneRen.Groups
         /// <param name="funcFormat">Функция форматирования ячейки</param>
         private static Object RestGetStockItem(String callerName, String stockId, String udfField, Func<String, Object> funcConvert = null, Action<Object> funcFormat = null)
         {
-            String messWIFWIMessage = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (messWIFWIMessage != String.Empty)
+            String notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != String.Empty)
             {
-                return messWIFWIMessage;
+                return notAuthorizedMessage;
             }
 
             if (String.IsNullOrEmpty(stockId))
