@@ -113,9 +113,9 @@ namespace ObneRen.Groups
 
             // Includes the field, the index and the date, so values for different days are cached
             // separately.
-            string operationName = String.Format("indexes/value/{0};{1};{2}", udfField, indexId, dateInMySqlFormat);
+            string cacheKey = String.Format("indexes/value/{0};{1};{2}", udfField, indexId, dateInMySqlFormat);
 
-            object result = CallRestPackageFunction(callerName, "indexes/value/" + udfField, parameters, operationName, funcConvert, false);
+            object result = CallRestPackageFunction(callerName, "indexes/value/" + udfField, parameters, cacheKey, funcConvert, false);
 
             if (funcFormat != null)
             {
@@ -142,7 +142,7 @@ namespace ObneRen.Groups
 
             object[] parameters = { indexId };
 
-            object result = CallRestFunction(callerName, parameters, indexId.ToString(), CacheRegions.IndexInfo, udfField, () =>
+            object result = CallRestFunction(callerName, parameters, indexId, CacheRegions.IndexInfo, udfField, () =>
             {
                 var repoApiRest = Utils.GetInstance().GetRestIndexesInstance();
                 repoApiRest.ConnectionTimeout = ConnectionTimeout;
