@@ -287,12 +287,12 @@ namespace ObneRen.Groups
             }
             // конец проверок
 
-            string bondIds = bondId.Trim();
+            string bondIdTrimmed = bondId.Trim();
 
             // The parameter string repeats every argument, including a null scale ID, so each
             // combination is cached separately.
-            object res = CallRestPackageFunction(callerName, $"emitents/latest_rating_by_bond_code/{udfField}", new object[] { bondIds, ratingAgencyId, ratingScaleId },
-                                paramsString: $"emitents/latest_rating_by_bond_code/{udfField};{bondIds};{ratingAgencyId};{ratingScaleId}",
+            object res = CallRestPackageFunction(callerName, $"emitents/latest_rating_by_bond_code/{udfField}", new object[] { bondIdTrimmed, ratingAgencyId, ratingScaleId },
+                                paramsString: $"emitents/latest_rating_by_bond_code/{udfField};{bondIdTrimmed};{ratingAgencyId};{ratingScaleId}",
                                 funcConvert: funcConvert, isBigTask: false);
 
             funcFormat?.Invoke(res);
