@@ -161,8 +161,8 @@ namespace ObneRen
 
                 // Quotes are asked for the half-open day range from the date to the next day. For
                 // example, 2020-03-05 requests 2020-03-05 through 2020-03-06.
-                DateTime _date1 = GalnerelAddIn.Libs.Utils.ParseAsDateTime(date);
-                string _date2 = GalnerelAddIn.Libs.Utils.DateTimeToMySqlFormat(_date1.AddDays(1));
+                DateTime _parsedDate = GalnerelAddIn.Libs.Utils.ParseAsDateTime(date);
+                string _nextDate = GalnerelAddIn.Libs.Utils.DateTimeToMySqlFormat(_parsedDate.AddDays(1));
 
                 // Trading floor ids start at 1. Zero, which is also Excel's value for an omitted
                 // argument, gives #VALUE!.
@@ -173,10 +173,10 @@ namespace ObneRen
 
 
 
-                object[] parameters = { etfId, tradingFloorId, _date, _date2 };
+                object[] parameters = { etfId, tradingFloorId, _date, _nextDate };
                 // The key holds the fund, floor and both normalised dates. Quotes for different
                 // floors or days never share an entry.
-                string key = string.Format("{0};{1};{2};{3}", etfId, tradingFloorId, _date, _date2);
+                string key = string.Format("{0};{1};{2};{3}", etfId, tradingFloorId, _date, _nextDate);
 
                 CacheRegions cacheRegion = CacheRegions.ETF;
 
@@ -191,7 +191,7 @@ namespace ObneRen
                  {
                         GalnerelAddIn.REST.ETF rest = ObneRen.Libs.Com.Utils.GetInstance().GetRestETFInstance();
                         rest.ConnectionTimeout = ConnectionTimeout;
-                        return PrepareDataETF(rest.UdfQuotes(etfId, tradingFloorId.ToString(), _date, _date2), RequestFields.LIST_FIELDS_UDF_ETF_QUOTES);
+                        return PrepareDataETF(rest.UdfQuotes(etfId, tradingFloorId.ToString(), _date, _nextDate), RequestFields.LIST_FIELDS_UDF_ETF_QUOTES);
                     },
                  funcConvert
                );
