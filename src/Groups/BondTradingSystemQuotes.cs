@@ -388,7 +388,7 @@ namespace ObneRen.Groups
         // An omitted int argument arrives as 0, so 0 and negatives mean floor 4. The substitution
         // happens before the cache key and async parameters are built. That way an omitted floor
         // and an explicit 4 share one cache entry and one async call.
-        tradingFloorId = 4;
+        tradingFloorId = DEFAULT_TRADING_FLOOR_ID;
       }
 
       object[] @params = new object[] { code, dateInMySqlFormat, tradingFloorId };
