@@ -129,8 +129,8 @@ namespace ObneRen.Groups
             // The hook runs only after validation, so rejected input never reaches it.
             PrepareFunctionBeforeExecute(@params);
 
-            const string udfFirst = "GSpread";
-            const string udfSecond = "TSpread";
+            const string gSpreadField = "GSpread";
+            const string tSpreadField = "TSpread";
 
             // The parts are joined by ';'. For example, bond ABC at price 99.5 gives "ABC;99.5;"
             // followed by the formatted date. This must match the helper's key for the two to find
@@ -141,13 +141,13 @@ namespace ObneRen.Groups
             var dataFromCache = GetDataFromCacheIfExists(cacheKey, cacheRegion);
             // A cached entry that lacks both fields does not count as no data. It falls through to
             // a fresh fetch.
-            if (dataFromCache != null && (dataFromCache.ContainsKey(udfFirst) || dataFromCache.ContainsKey(udfSecond)))
+            if (dataFromCache != null && (dataFromCache.ContainsKey(gSpreadField) || dataFromCache.ContainsKey(tSpreadField)))
             {
                 // GSpread is preferred. TSpread is used only when GSpread is empty.
-                dataFromCache.TryGetValue(udfFirst, out var udfValue);
+                dataFromCache.TryGetValue(gSpreadField, out var udfValue);
                 if (string.IsNullOrEmpty(udfValue))
                 {
-                    dataFromCache.TryGetValue(udfSecond, out udfValue);
+                    dataFromCache.TryGetValue(tSpreadField, out udfValue);
                 }
                 result = string.IsNullOrEmpty(udfValue)
                     ? GetNoDataMessage()
@@ -176,12 +176,12 @@ namespace ObneRen.Groups
                     }
 
                     // The same GSpread-then-TSpread order applies as for cached data.
-                    if (queueTask.Data != null && (queueTask.Data.ContainsKey(udfFirst) || queueTask.Data.ContainsKey(udfSecond)))
+                    if (queueTask.Data != null && (queueTask.Data.ContainsKey(gSpreadField) || queueTask.Data.ContainsKey(tSpreadField)))
                     {
-                        queueTask.Data.TryGetValue(udfFirst, out var udfValue);
+                        queueTask.Data.TryGetValue(gSpreadField, out var udfValue);
                         if (string.IsNullOrEmpty(udfValue))
                         {
-                            queueTask.Data.TryGetValue(udfSecond, out udfValue);
+                            queueTask.Data.TryGetValue(tSpreadField, out udfValue);
                         }
                         if (!string.IsNullOrEmpty(udfValue))
                         {
@@ -225,8 +225,8 @@ namespace ObneRen.Groups
             const string udfField = "ACI";
             // Accrued interest comes from the same price-keyed result. A fixed price passes the
             // empty-price check and gives every ACI call for one bond and date the same cache key.
-            const string priceMockString = "100.0";
-            return GetUdfByRelCleanPrice(code, priceMockString, date, udfField);
+            const string price = "100.0";
+            return GetUdfByRelCleanPrice(code, price, date, udfField);
         }
         #endregion
 
