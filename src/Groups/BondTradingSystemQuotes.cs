@@ -400,13 +400,13 @@ namespace ObneRen.Groups
       // date, and each function picks its own field out of it. For example "ABC;4;2020-01-31"
       // serves ask, bid, last and the rest alike.
       string cacheKey = $@"{code};{tradingFloorId};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondTsq;
+      CacheRegions cacheRegion = CacheRegions.BondTsq;
 
       object result = null;
 
       // On a miss this also covers a dictionary that is cached but has no entry for this field,
       // and that case falls through to a new fetch.
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -479,11 +479,11 @@ namespace ObneRen.Groups
       // The key has no floor. All coupon and amortization functions share one dictionary per bond
       // and date, and each reads its own field.
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDateTime(cacheValue);
       }
@@ -549,11 +549,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDateTime(cacheValue);
       }
@@ -614,11 +614,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -678,12 +678,12 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
-      Includes.Main.GetDataFromCacheIfExists(cacheKey, cacheName);
+      Includes.Main.GetDataFromCacheIfExists(cacheKey, cacheRegion);
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -743,12 +743,12 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
-      Includes.Main.GetDataFromCacheIfExists(cacheKey, cacheName);
+      Includes.Main.GetDataFromCacheIfExists(cacheKey, cacheRegion);
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -808,11 +808,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -872,11 +872,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDateTime(cacheValue);
       }
@@ -937,11 +937,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -1003,11 +1003,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDouble(cacheValue);
       }
@@ -1069,11 +1069,11 @@ namespace ObneRen.Groups
       PrepareFunctionBeforeExecute(@params);
 
       string cacheKey = $"{code};{dateInMySqlFormat}";
-      CacheRegions cacheName = CacheRegions.BondPropsOnDate;
+      CacheRegions cacheRegion = CacheRegions.BondPropsOnDate;
 
       object result = null;
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, udfField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, udfField, out string cacheValue))
       {
         result = ConvertStringToDateTime(cacheValue);
       }
@@ -1127,12 +1127,12 @@ namespace ObneRen.Groups
       // The key is fixed, so the whole list of trading floors is cached as one dictionary and each
       // id is looked up inside it by its string form, for example 4 becomes "4".
       string cacheKey = "dictoinary/trading_grounds";
-      CacheRegions cacheName = CacheRegions.WithoutRegion;
+      CacheRegions cacheRegion = CacheRegions.WithoutRegion;
 
       object result = null;
       string tradingNameField = tradingFloorId.ToString();
 
-      if (GetDataFromCacheIfExists(cacheKey, cacheName, tradingNameField, out string cacheValue))
+      if (GetDataFromCacheIfExists(cacheKey, cacheRegion, tradingNameField, out string cacheValue))
       {
         result = ConvertStringToDictionaryValue(cacheValue);
       }
