@@ -91,19 +91,19 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
                     // An error code that maps to a message takes priority over any data. The
                     // message string becomes the cell value as is.
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
                     // A returned dictionary that lacks udfField counts as no data, as in the cache
                     // branch.
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         DateTime dt = Utils.UnixTimeStampToDateTime(dataValue);
                         if (Utils.IsCorrectDateTime(dt)) return dt;
@@ -181,15 +181,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         DateTime dt = Utils.UnixTimeStampToDateTime(dataValue);
                         if (Utils.IsCorrectDateTime(dt)) return dt;
@@ -262,15 +262,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         DateTime dt = Utils.UnixTimeStampToDateTime(dataValue);
                         if (Utils.IsCorrectDateTime(dt)) return dt;
@@ -332,15 +332,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         // This conversion matches the cache branch, so a cache hit and a fresh
                         // fetch produce the same type.
@@ -400,15 +400,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         return Utils.ToDouble(dataValue);
                     }
@@ -490,17 +490,17 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         // The lambda captures dateInMySqlFormat after the default has been filled
                         // in, so the service always receives a concrete date.
                         return GetUdfByRelCleanPrice(code, price, dateInMySqlFormat);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         return Utils.ToDouble(dataValue);
                     }
@@ -562,15 +562,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         return Utils.ToDouble(dataValue);
                     }
@@ -630,15 +630,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         return Utils.ToDouble(dataValue);
                     }
@@ -699,15 +699,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         // The string is returned as is, which matches the cache branch.
                         return dataValue;
@@ -769,15 +769,15 @@ namespace ObneRen.Groups
                 result = ExcelAsyncUtil.Run(System.Reflection.MethodBase.GetCurrentMethod().Name, excelParams, delegate
                 {
                     // It will lock calling thread until we have result
-                    Result result2 = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
+                    Result taskResult = Queue.AddAndWait(new Task<Dictionary<string, string>>(delegate()
                     {
                         return GetUdfBondPropsCurrent(code);
                     }), cacheKey);
 
-                    string resultStr = GetMessageByErrorCodeIfExists(result2.Code);
+                    string resultStr = GetMessageByErrorCodeIfExists(taskResult.Code);
                     if (!String.IsNullOrEmpty(resultStr)) { return resultStr; }
 
-                    if (result2.Data != null && result2.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
+                    if (taskResult.Data != null && taskResult.Data.TryGetValue(udfField, out var dataValue) && !String.IsNullOrEmpty(dataValue))
                     {
                         return Utils.ToDouble(dataValue);
                     }
