@@ -195,10 +195,10 @@ namespace ObneRen.Groups
         /// </summary>
         private static object RestGetUdfByRelCleanPrice(string callerName, string bondId, string price, string date, string udfField, System.Func<string, object> funcConvert = null, System.Action<object> funcFormat = null)
         {
-            string wizardCheck = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (wizardCheck != string.Empty)
+            string notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != string.Empty)
             {
-                return wizardCheck;
+                return notAuthorizedMessage;
             }
             if (string.IsNullOrWhiteSpace(bondId)) { return ExcelError.ExcelErrorValue; }
             // The price only has to be non-empty here. A price made of spaces gets past this check
@@ -241,10 +241,10 @@ namespace ObneRen.Groups
         /// </summary>
         private static object RestGetGalnerelCleanPriceCalcYTM(string callerName, string bondId, string ytm, string date, string udfField, System.Func<string, object> funcConvert = null, System.Action<object> funcFormat = null)
         {
-            string wizardCheck = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (wizardCheck != string.Empty)
+            string notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != string.Empty)
             {
-                return wizardCheck;
+                return notAuthorizedMessage;
             }
             if (string.IsNullOrWhiteSpace(bondId)) { return ExcelError.ExcelErrorValue; }
             if (string.IsNullOrEmpty(ytm)) { return ExcelError.ExcelErrorValue; }
@@ -296,10 +296,10 @@ namespace ObneRen.Groups
         /// </summary>
         private static object RestGetGalnerelCleanPriceCalcYTP(string callerName, string bondId, string ytp, string date, string udfField, System.Func<string, object> funcConvert = null, System.Action<object> funcFormat = null)
         {
-            string wizardCheck = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (wizardCheck != string.Empty)
+            string notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != string.Empty)
             {
-                return wizardCheck;
+                return notAuthorizedMessage;
             }
             if (string.IsNullOrWhiteSpace(bondId)) { return ExcelError.ExcelErrorValue; }
             if (string.IsNullOrEmpty(ytp)) { return ExcelError.ExcelErrorValue; }
@@ -347,10 +347,10 @@ namespace ObneRen.Groups
         /// </summary>
         private static object RestGalnerelOutstandingFaceValueIndexed(string callerName, string bondId, string date, string udfField, System.Func<string, object> funcConvert = null, System.Action<object> funcFormat = null)
         {
-            string wizardCheck = GetInFunctionWizardOrNotAuthorizedMessage();
-            if (wizardCheck != string.Empty)
+            string notAuthorizedMessage = GetInFunctionWizardOrNotAuthorizedMessage();
+            if (notAuthorizedMessage != string.Empty)
             {
-                return wizardCheck;
+                return notAuthorizedMessage;
             }
             if (string.IsNullOrWhiteSpace(bondId)) { return ExcelError.ExcelErrorValue; }
 
