@@ -226,7 +226,7 @@ namespace ObneRen.Groups.Includes
             PackageRequest.AddToQueue(restFunctionName, cacheKey, cacheLifeTime, parameters);
             // The topic joins caller, function name and cache key, so calls that share caller and
             // parameters but differ in function or key get separate async results.
-            var rres = ExcelAsyncUtil.Run(callerName + "|" + restFunctionName + "|" + cacheKey, parameters, () =>
+            var asyncResult = ExcelAsyncUtil.Run(callerName + "|" + restFunctionName + "|" + cacheKey, parameters, () =>
             {
                 // ждём выполнения операции, так как Excel не дожидается результата в ExcelAsyncUtil.Run, возвращаем исходное значение "Загрузка данных"
                 while (data == null)
@@ -241,11 +241,11 @@ namespace ObneRen.Groups.Includes
 
             // ExcelAsyncUtil.Run returns #N/A while the task is still running. The cell then shows
             // the fetching state until Excel recalculates with the result.
-            if (rres.Equals(ExcelError.ExcelErrorNA))
+            if (asyncResult.Equals(ExcelError.ExcelErrorNA))
                 return new RestFuncResult(ERestFuncStatus.FetchingData);
 
             // The cast holds because the async lambda above always returns a RestFuncResult.
-            return (RestFuncResult)rres;
+            return (RestFuncResult)asyncResult;
         }
 
         /// <summary>
