@@ -99,9 +99,9 @@ namespace ObneRen.Groups.Includes
 
             // cacheLifeTime is in seconds but CACHE_TIME is in minutes. For example, 30 expires
             // after 30 s, while null expires after 60 minutes.
-            var dateCase = cacheLifeTime != null && cacheLifeTime.HasValue ? DateTime.Now.AddSeconds(cacheLifeTime.Value) : DateTime.Now.AddMinutes(CACHE_TIME);
+            var absoluteExpiration = cacheLifeTime != null && cacheLifeTime.HasValue ? DateTime.Now.AddSeconds(cacheLifeTime.Value) : DateTime.Now.AddMinutes(CACHE_TIME);
 
-            _cache.Add(key, data, dateCase);
+            _cache.Add(key, data, absoluteExpiration);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace ObneRen.Groups.Includes
                 {
                     // Zero, and double.Epsilon as the smallest positive double, count as "no data"
                     // when zeroIsCorrect is false. An int 0 counts too.
-                    if ((result.Value is int IntValue && IntValue == 0)
+                    if ((result.Value is int intValue && intValue == 0)
                         || (result.Value is double doubleValue && (doubleValue == 0d || doubleValue == double.Epsilon)))
                     {
                         Com.GetInstance().LogDebug("Сервер вернул результат равный нулю. Результат заменен на \"Нет данных\"");
