@@ -462,19 +462,17 @@ namespace ObneRen.Groups.Includes
             {
                 var excelApp = (Application)ExcelDnaUtil.Application;
                 string strSep = excelApp.DecimalSeparator;
-                var f = excelApp.FixedDecimal;
-                var fd = excelApp.FixedDecimalPlaces;
+                var fixedDecimal = excelApp.FixedDecimal;
+                var fixedDecimalPlaces = excelApp.FixedDecimalPlaces;
 
                 // Формат для фиксированной точности
-                string strFormat = f ? $"{{0:f{fd}}}" : "{0:f}";
+                string strFormat = fixedDecimal ? $"{{0:f{fixedDecimalPlaces}}}" : "{0:f}";
 
                 // форматируем число
                 string valNew = string.Format(strFormat, val) + "%";
 
                 // подмена текущего разделителя целой и дробной части на случай использования на данной машине регионального разделителя "," или "."
-                string valRes = valNew.Replace(",", strSep).Replace(".", strSep);
-
-                return valRes;
+                return valNew.Replace(",", strSep).Replace(".", strSep);
             }
             return null;
         }
