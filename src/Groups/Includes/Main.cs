@@ -424,7 +424,7 @@ namespace ObneRen.Groups.Includes
         /// </summary>
         protected static object ConvertResultToInt(string value)
         {
-            if ((int.TryParse(value, out int val)))
+            if (int.TryParse(value, out int val))
                 return val;
 
             return null;
@@ -435,7 +435,7 @@ namespace ObneRen.Groups.Includes
         /// </summary>
         protected static object ConvertResultToLong(string value)
         {
-            if ((long.TryParse(value, out long val)))
+            if (long.TryParse(value, out long val))
                 return val;
 
             return null;
