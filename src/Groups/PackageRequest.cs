@@ -250,10 +250,10 @@ namespace ObneRen.Groups {
 						int offset = 0;
 						do {
 							var length = Math.Min(operationsToGo.Length - offset, MAX_OPERATIONS);
-							var opToGo = new PackageOperation[length];
-							Array.Copy(operationsToGo, offset, opToGo, 0, length);
+							var chunk = new PackageOperation[length];
+							Array.Copy(operationsToGo, offset, chunk, 0, length);
 							offset += length;
-							TryToAddTaskToQueue(opToGo);
+							TryToAddTaskToQueue(chunk);
 						} while (offset < operationsToGo.Length);
 					}
 				} catch (Exception e) {
