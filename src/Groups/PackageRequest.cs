@@ -304,7 +304,7 @@ namespace ObneRen.Groups {
 					Utils.GetInstance().LogDebug("Сериализация параметров пакетного запроса", "PackageRequest Start");
 					var postBody = JsonConvert.SerializeObject(arrJson, Formatting.Indented);
 					Utils.GetInstance().LogDebug("Вызвана функция", "PackageRequest Start", 1);
-					return (object)rest.MakePackageRequest(postBody);
+					return rest.MakePackageRequest(postBody);
 				});
 				// пытаемся запихнуть таск в очередь до 5 раз
 				var taskId = Guid.Empty;
