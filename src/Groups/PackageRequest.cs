@@ -296,13 +296,13 @@ namespace ObneRen.Groups {
 		private static bool AddTaskToQueue(PackageOperation[] arrOperations) {
 			try {
 				// запихиваем текущие задачи из очереди в пакетный запрос
-				var arrJson = new PackageRequestData(arrOperations.Select(s => s.Request).ToList());
+				var requestData = new PackageRequestData(arrOperations.Select(s => s.Request).ToList());
 				// оборачиваем в таск
 				var task = new Task<object>(() => {
 					var rest = Utils.GetInstance().GetRestPackageRequestInstance();
 					rest.ConnectionTimeout = 300000;
 					Utils.GetInstance().LogDebug("Сериализация параметров пакетного запроса", "PackageRequest Start");
-					var postBody = JsonConvert.SerializeObject(arrJson, Formatting.Indented);
+					var postBody = JsonConvert.SerializeObject(requestData, Formatting.Indented);
 					Utils.GetInstance().LogDebug("Вызвана функция", "PackageRequest Start", 1);
 					return rest.MakePackageRequest(postBody);
 				});
