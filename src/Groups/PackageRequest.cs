@@ -348,31 +348,31 @@ namespace ObneRen.Groups {
 				_dicActiveTasks.Remove(taskId);
 			}
 			// доставляем данные до всех функций в массиве
-			var rData = result.Data != null ? (result.Data as GalnerelAddIn.REST.Helpers.Response).Response : null;
-			var rItems = rData != null ? rData.Items : new List<Dictionary<string, string>>();
-			if (rItems == null) {
+			var responseBody = result.Data != null ? (result.Data as GalnerelAddIn.REST.Helpers.Response).Response : null;
+			var items = responseBody != null ? responseBody.Items : new List<Dictionary<string, string>>();
+			if (items == null) {
 				Utils.GetInstance().LogError("Список items пуст", "PackageRequest Finish");
-			} else if (rItems.Count < opRequested.Length) {
-				Utils.GetInstance().LogError($@"Надстройка ожидала получить {opRequested.Length} items, но от сервера пришло {rItems.Count}.", "PackageRequest Finish");
+			} else if (items.Count < opRequested.Length) {
+				Utils.GetInstance().LogError($@"Надстройка ожидала получить {opRequested.Length} items, но от сервера пришло {items.Count}.", "PackageRequest Finish");
 			}
 
-			var strItems = JsonConvert.SerializeObject(rItems, Formatting.Indented);
+			var strItems = JsonConvert.SerializeObject(items, Formatting.Indented);
 			Utils.GetInstance().LogDebug("Полученные items:" + Environment.NewLine + strItems, "PackageRequest Finish", 1);
 
 			for (var i = 0; i < opRequested.Length; i++) {
-				var ri = new PackageOperationResponse {
+				var response = new PackageOperationResponse {
 					Code = result.Code
 				};
 				// An item missing for this position sets the code to Error and leaves Resolve and
 				// Reject null; a field missing from an item is left null.
-				if (rItems != null && rItems.Count > i) {
-					var dicItem = rItems[i];
-					ri.Resolve = dicItem.TryGetValue("resolve", out var resolve) ? resolve : null;
-					ri.Reject = dicItem.TryGetValue("reject", out var reject) ? reject : null;
+				if (items != null && items.Count > i) {
+					var dicItem = items[i];
+					response.Resolve = dicItem.TryGetValue("resolve", out var resolve) ? resolve : null;
+					response.Reject = dicItem.TryGetValue("reject", out var reject) ? reject : null;
 				} else {
-					ri.Code = Queue.ResultCodes.Error;
+					response.Code = Queue.ResultCodes.Error;
 				}
-				opRequested[i].Result = ri;
+				opRequested[i].Result = response;
 			}
 
 			var now = DateTime.Now;
