@@ -165,11 +165,11 @@ namespace ObneRen
             object[] args1 =
             {
                 udfName,
-                (string) "xlAutoRemove",
-                (string) "I",
-                (string) name,
+                "xlAutoRemove",
+                "I",
+                name,
                 ExcelMissing.Value,
-                (int)2
+                2
             };
             var handle = XlCall.Excel(XlCall.xlfRegister, args1);
             XlCall.Excel(XlCall.xlfSetName, name);
