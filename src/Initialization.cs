@@ -156,22 +156,22 @@ namespace ObneRen
         /// </summary>
         private static void UnregisterFunction(string name)
         {
-            var udfName = XlCall.Excel(XlCall.xlGetName);
+            var xllName = XlCall.Excel(XlCall.xlGetName);
             // Evaluating the function name yields the register ID Excel assigned to it.
             var registeredId = XlCall.Excel(XlCall.xlfEvaluate, name);
             // SetName with only a name deletes that defined name.
             XlCall.Excel(XlCall.xlfSetName, name);
             XlCall.Excel(XlCall.xlfUnregister, registeredId);
-            object[] args1 =
+            object[] registerArgs =
             {
-                udfName,
+                xllName,
                 "xlAutoRemove",
                 "I",
                 name,
                 ExcelMissing.Value,
                 2
             };
-            var handle = XlCall.Excel(XlCall.xlfRegister, args1);
+            var handle = XlCall.Excel(XlCall.xlfRegister, registerArgs);
             XlCall.Excel(XlCall.xlfSetName, name);
             XlCall.Excel(XlCall.xlfUnregister, handle);
         }
