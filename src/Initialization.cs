@@ -43,8 +43,8 @@ namespace ObneRen
             }
             catch (Exception ex)
             {
-                string error = Environment.NewLine;
-                string text = $"Error loading COM AddIn:{error}{ex.Message}{error}{error}{ex.StackTrace}";
+                string newLine = Environment.NewLine;
+                string text = $"Error loading COM AddIn:{newLine}{ex.Message}{newLine}{newLine}{ex.StackTrace}";
                 MessageBox.Show(text, "Galnerel AutoOpen Error", MessageBoxButtons.OK,
                                                 MessageBoxIcon.Error);
                 try
@@ -204,8 +204,8 @@ namespace ObneRen
             }
             catch (Exception ex)
             {
-                string error = Environment.NewLine;
-                string text = $"Error COM AddIn:{error}{ex.Message}{error}{error}{ex.StackTrace}";
+                string newLine = Environment.NewLine;
+                string text = $"Error COM AddIn:{newLine}{ex.Message}{newLine}{newLine}{ex.StackTrace}";
                 MessageBox.Show(text, "Galnerel COM Error", MessageBoxButtons.OK,
                                                 MessageBoxIcon.Error);
                 try
