@@ -83,8 +83,8 @@ namespace ObneRen
             // that are passed to ExcelRegistration.RegisterFunctions.
             var functions = ExcelRegistration.GetExcelFunctions().ToList();
 
-            ELanguage adLang = Utils.GetInstance().GetLanguage();
-            LocalizationDictionary functionsDictionary = Utils.GetInstance().GetLocalizationLibraryInstance("Functions").GetDictionary(adLang);
+            ELanguage language = Utils.GetInstance().GetLanguage();
+            LocalizationDictionary functionsDictionary = Utils.GetInstance().GetLocalizationLibraryInstance("Functions").GetDictionary(language);
             string functionsCategory = functionsDictionary.GetTranslation("wizard_category");
             string helpFile = functionsDictionary.GetTranslation("help_file");
 
