@@ -80,8 +80,8 @@ namespace ObneRen
             Utils.GetInstance().GetLoggerInstance()
                 .Debug(@"Отключаем зарегистрированные функции", "UDF Start Unregistration");
             var functionRegistrations = ExcelRegistration.GetExcelFunctions().ToList();
-            foreach (var ex in functionRegistrations) {
-                UnregisterFunction(ex.FunctionAttribute.Name);
+            foreach (var function in functionRegistrations) {
+                UnregisterFunction(function.FunctionAttribute.Name);
             }
             Utils.GetInstance().GetLoggerInstance()
                 .Debug(@"Отключили зарегистрированные функции", "UDF Finish Unregistration");
@@ -92,19 +92,19 @@ namespace ObneRen
         /// is registered under the same name and then unregistered too.
         /// </summary>
         private static void UnregisterFunction(string name) {
-            var inst = XlCall.Excel(XlCall.xlGetName);
-            var ssRegister = XlCall.Excel(XlCall.xlfEvaluate, name);
+            var xllName = XlCall.Excel(XlCall.xlGetName);
+            var registeredId = XlCall.Excel(XlCall.xlfEvaluate, name);
             XlCall.Excel(XlCall.xlfSetName, name);
-            XlCall.Excel(XlCall.xlfUnregister, ssRegister);
-            var ssUnregister = XlCall.Excel(XlCall.xlfRegister,
-                inst,
+            XlCall.Excel(XlCall.xlfUnregister, registeredId);
+            var handle = XlCall.Excel(XlCall.xlfRegister,
+                xllName,
                 "xlAutoRemove",
                 "I",
                 name,
                 ExcelMissing.Value,
                 2);
             XlCall.Excel(XlCall.xlfSetName, name);
-            XlCall.Excel(XlCall.xlfUnregister, ssUnregister);
+            XlCall.Excel(XlCall.xlfUnregister, handle);
         }
     }
 }
