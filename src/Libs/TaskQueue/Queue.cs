@@ -89,14 +89,14 @@ namespace ObneRen.Libs.TaskQueue
 
             bool useCache = !string.IsNullOrWhiteSpace(taskCacheId);
 
-            bool isAbleToCache = false;
+            bool taskCacheExists = false;
             lock (_lockTasksCacheId)
             {
                 // The lookup and the enqueue share one lock, so two callers with the same key
                 // create only one task.
-                isAbleToCache = useCache && _dicTasksCacheId.TryGetValue(taskCacheId, out guid);
+                taskCacheExists = useCache && _dicTasksCacheId.TryGetValue(taskCacheId, out guid);
 
-                if (!isAbleToCache)
+                if (!taskCacheExists)
                 {
                     var id = Guid.NewGuid();
 
@@ -116,11 +116,11 @@ namespace ObneRen.Libs.TaskQueue
                 }
             }
 
-            if (!isAbleToCache && guid == Guid.Empty) return null;
+            if (!taskCacheExists && guid == Guid.Empty) return null;
 
             // The caller that enqueued waits on the outcome collections, which also fills the
             // cache; callers that found the key wait for the cache entry.
-            return isAbleToCache ? WaitForTaskResultCaching(guid) : WaitForTaskCompletion(guid);
+            return taskCacheExists ? WaitForTaskResultCaching(guid) : WaitForTaskCompletion(guid);
         }
 
         private static void StartWorkWithQueue()
