@@ -6,11 +6,11 @@ namespace ObneRen.Libs
 {
     public static class ErrorHandler
     {
-        static bool _initialize = false;
+        static bool _isInitialized = false;
         public static void Initialize()
         {
             // The handler is registered only once, even if Initialize is called again.
-            if (_initialize)
+            if (_isInitialized)
                 return;
 
             Utils.GetInstance().GetLoggerInstance()
@@ -18,7 +18,7 @@ namespace ObneRen.Libs
 
             ExcelIntegration.RegisterUnhandledExceptionHandler(UnhandledExceptionHandler);
 
-            _initialize = true;
+            _isInitialized = true;
         }
 
         static object UnhandledExceptionHandler(object ex)

@@ -9,13 +9,13 @@ namespace ObneRen.Libs
     /// </summary>
     public static class ErrorHandler
     {
-        private static bool _initialize = false;
+        private static bool _isInitialized = false;
         
         public static void Initialize()
         {
             // Makes repeated calls harmless. The flag is set even when registration throws, so a
             // failed registration is not retried.
-            if (_initialize)
+            if (_isInitialized)
             {
                 return;
             }
@@ -26,7 +26,7 @@ namespace ObneRen.Libs
             }
             catch (Exception) { }
 
-            _initialize = true;
+            _isInitialized = true;
         }
 
         /// <summary>
