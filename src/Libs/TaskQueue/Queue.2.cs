@@ -113,9 +113,9 @@ namespace ObneRen.Libs.TaskQueue
             while (_taskQueue.IsCompleted == false) {
                 if (_taskQueue.TryTake(out Dictionary<Guid, Task<object>> currentTask)) {
                     // Each item holds exactly one id-to-task entry.
-                    var maybe = currentTask.First();
-                    var task = maybe.Value;
-                    var taskId = maybe.Key;
+                    var entry = currentTask.First();
+                    var task = entry.Value;
+                    var taskId = entry.Key;
 
                     Utils.GetInstance().GetLoggerInstance()
                         .Debug(@"Processing: решаем задачу - " + taskId, "TaskQueue");
