@@ -34,7 +34,7 @@ namespace ObneRen.Groups
         /// <summary>
         /// Время жизни кэшированных данных
         /// </summary>
-        private static readonly TimeSpan _cacheLifeTime = new TimeSpan(0, 15, 0);//Пример для пункта 2.3, кэш на 15 минут
+        private static readonly TimeSpan _cacheLifeTime = new TimeSpan(0, 15, 0);//Кэш на 15 минут
 
         /// <summary>
         /// How long a caller waits for its result before it is given a timeout
