@@ -28,10 +28,10 @@ namespace ObneRen.Groups
 		/// <summary>
 		/// The bitwise test treats statuses as flags, and Unknown is not in this set.
 		/// </summary>
-		private static ERestFuncStatus _hasErrorMessage = ERestFuncStatus.UserNotAuthorized | ERestFuncStatus.InFunctionWizard | ERestFuncStatus.FetchingData | ERestFuncStatus.NoData | ERestFuncStatus.Timeout | ERestFuncStatus.ServerError;
+		private static ERestFuncStatus _statusesWithErrorMessage = ERestFuncStatus.UserNotAuthorized | ERestFuncStatus.InFunctionWizard | ERestFuncStatus.FetchingData | ERestFuncStatus.NoData | ERestFuncStatus.Timeout | ERestFuncStatus.ServerError;
 		public bool HasErrorMessage()
 		{
-			return (this.Status & _hasErrorMessage) != 0;
+			return (this.Status & _statusesWithErrorMessage) != 0;
 		}
 		public string GetStatusTranslationKey()
 		{
