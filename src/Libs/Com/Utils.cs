@@ -145,13 +145,13 @@ namespace ObneRen.Libs.Com
                 return _comObject;
             }
 
-            object COMName = "GalnerelAddIn";
+            object addInName = "GalnerelAddIn";
             Microsoft.Office.Interop.Excel.Application application = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
             try
             {
                 // Looked up by name in Excel's COM add-ins; this throws when that add-in is not
                 // present.
-                dynamic comAddIn = application.COMAddIns.Item(ref COMName);
+                dynamic comAddIn = application.COMAddIns.Item(ref addInName);
 
                 _comObject = (IUtils)comAddIn.Object;
 
