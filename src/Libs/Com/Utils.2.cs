@@ -253,8 +253,7 @@ namespace ObneRen.Libs.Com
         {
             try
             {
-                var obtainedDictionary = GetComObject().GetDictionaryInstance(translationClass);
-                return obtainedDictionary;
+                return GetComObject().GetDictionaryInstance(translationClass);
             }
             catch (Exception)
             {
