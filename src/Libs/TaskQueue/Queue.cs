@@ -127,14 +127,14 @@ namespace ObneRen.Libs.TaskQueue
         {
             Utils.GetInstance().LogDebug(text: "Подготавливаем \"работника\" к работе", stage: STAGE);
 
-            Task taskInspector = new Task(StartPerformTasks);
+            Task worker = new Task(StartPerformTasks);
 
             try
             {
-                taskInspector.Start();
+                worker.Start();
                 // The inspector lives only as long as this worker, so once the worker ends
                 // CreateInspectorIfNotExist can start a new one.
-                taskInspector.Wait();
+                worker.Wait();
             }
             catch (Exception ex)
             {
@@ -142,8 +142,8 @@ namespace ObneRen.Libs.TaskQueue
             }
             finally
             {
-                if (taskInspector != null)
-                    try { taskInspector.Dispose(); } catch (Exception) { }
+                if (worker != null)
+                    try { worker.Dispose(); } catch (Exception) { }
 
                 Utils.GetInstance().LogDebug(text: "\"Работник\" завершил работу", stage: STAGE);
             }
