@@ -43,8 +43,8 @@ namespace ObneRen
             }
             catch (Exception ex)
             {
-                string error = Environment.NewLine;
-                string text = $"Error loading COM AddIn:{error}{ex.Message}{error}{error}{ex.StackTrace}";
+                string newLine = Environment.NewLine;
+                string text = $"Error loading COM AddIn:{newLine}{ex.Message}{newLine}{newLine}{ex.StackTrace}";
                 MessageBox.Show(text, "Galnerel AutoOpen Error", MessageBoxButtons.OK,
                                                 MessageBoxIcon.Error);
                 try
@@ -83,8 +83,8 @@ namespace ObneRen
             // that are passed to ExcelRegistration.RegisterFunctions.
             var functions = ExcelRegistration.GetExcelFunctions().ToList();
 
-            ELanguage adLang = Utils.GetInstance().GetLanguage();
-            LocalizationDictionary functionsDictionary = Utils.GetInstance().GetLocalizationLibraryInstance("Functions").GetDictionary(adLang);
+            ELanguage language = Utils.GetInstance().GetLanguage();
+            LocalizationDictionary functionsDictionary = Utils.GetInstance().GetLocalizationLibraryInstance("Functions").GetDictionary(language);
             string functionsCategory = functionsDictionary.GetTranslation("wizard_category");
             string helpFile = functionsDictionary.GetTranslation("help_file");
 
@@ -156,22 +156,22 @@ namespace ObneRen
         /// </summary>
         private static void UnregisterFunction(string name)
         {
-            var udfName = XlCall.Excel(XlCall.xlGetName);
+            var xllName = XlCall.Excel(XlCall.xlGetName);
             // Evaluating the function name yields the register ID Excel assigned to it.
             var registeredId = XlCall.Excel(XlCall.xlfEvaluate, name);
             // SetName with only a name deletes that defined name.
             XlCall.Excel(XlCall.xlfSetName, name);
             XlCall.Excel(XlCall.xlfUnregister, registeredId);
-            object[] args1 =
+            object[] registerArgs =
             {
-                udfName,
-                (string) "xlAutoRemove",
-                (string) "I",
-                (string) name,
+                xllName,
+                "xlAutoRemove",
+                "I",
+                name,
                 ExcelMissing.Value,
-                (int)2
+                2
             };
-            var handle = XlCall.Excel(XlCall.xlfRegister, args1);
+            var handle = XlCall.Excel(XlCall.xlfRegister, registerArgs);
             XlCall.Excel(XlCall.xlfSetName, name);
             XlCall.Excel(XlCall.xlfUnregister, handle);
         }
@@ -204,8 +204,8 @@ namespace ObneRen
             }
             catch (Exception ex)
             {
-                string error = Environment.NewLine;
-                string text = $"Error COM AddIn:{error}{ex.Message}{error}{error}{ex.StackTrace}";
+                string newLine = Environment.NewLine;
+                string text = $"Error COM AddIn:{newLine}{ex.Message}{newLine}{newLine}{ex.StackTrace}";
                 MessageBox.Show(text, "Galnerel COM Error", MessageBoxButtons.OK,
                                                 MessageBoxIcon.Error);
                 try

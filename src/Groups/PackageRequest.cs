@@ -250,10 +250,10 @@ namespace ObneRen.Groups {
 						int offset = 0;
 						do {
 							var length = Math.Min(operationsToGo.Length - offset, MAX_OPERATIONS);
-							var opToGo = new PackageOperation[length];
-							Array.Copy(operationsToGo, offset, opToGo, 0, length);
+							var chunk = new PackageOperation[length];
+							Array.Copy(operationsToGo, offset, chunk, 0, length);
 							offset += length;
-							TryToAddTaskToQueue(opToGo);
+							TryToAddTaskToQueue(chunk);
 						} while (offset < operationsToGo.Length);
 					}
 				} catch (Exception e) {
@@ -296,15 +296,15 @@ namespace ObneRen.Groups {
 		private static bool AddTaskToQueue(PackageOperation[] arrOperations) {
 			try {
 				// запихиваем текущие задачи из очереди в пакетный запрос
-				var arrJson = new PackageRequestData(arrOperations.Select(s => s.Request).ToList());
+				var requestData = new PackageRequestData(arrOperations.Select(s => s.Request).ToList());
 				// оборачиваем в таск
 				var task = new Task<object>(() => {
 					var rest = Utils.GetInstance().GetRestPackageRequestInstance();
 					rest.ConnectionTimeout = 300000;
 					Utils.GetInstance().LogDebug("Сериализация параметров пакетного запроса", "PackageRequest Start");
-					var postBody = JsonConvert.SerializeObject(arrJson, Formatting.Indented);
+					var postBody = JsonConvert.SerializeObject(requestData, Formatting.Indented);
 					Utils.GetInstance().LogDebug("Вызвана функция", "PackageRequest Start", 1);
-					return (object)rest.MakePackageRequest(postBody);
+					return rest.MakePackageRequest(postBody);
 				});
 				// пытаемся запихнуть таск в очередь до 5 раз
 				var taskId = Guid.Empty;
@@ -348,31 +348,31 @@ namespace ObneRen.Groups {
 				_dicActiveTasks.Remove(taskId);
 			}
 			// доставляем данные до всех функций в массиве
-			var rData = result.Data != null ? (result.Data as GalnerelAddIn.REST.Helpers.Response).Response : null;
-			var rItems = rData != null ? rData.Items : new List<Dictionary<string, string>>();
-			if (rItems == null) {
+			var responseBody = result.Data != null ? (result.Data as GalnerelAddIn.REST.Helpers.Response).Response : null;
+			var items = responseBody != null ? responseBody.Items : new List<Dictionary<string, string>>();
+			if (items == null) {
 				Utils.GetInstance().LogError("Список items пуст", "PackageRequest Finish");
-			} else if (rItems.Count < opRequested.Length) {
-				Utils.GetInstance().LogError($@"Надстройка ожидала получить {opRequested.Length} items, но от сервера пришло {rItems.Count}.", "PackageRequest Finish");
+			} else if (items.Count < opRequested.Length) {
+				Utils.GetInstance().LogError($@"Надстройка ожидала получить {opRequested.Length} items, но от сервера пришло {items.Count}.", "PackageRequest Finish");
 			}
 
-			var strItems = JsonConvert.SerializeObject(rItems, Formatting.Indented);
+			var strItems = JsonConvert.SerializeObject(items, Formatting.Indented);
 			Utils.GetInstance().LogDebug("Полученные items:" + Environment.NewLine + strItems, "PackageRequest Finish", 1);
 
 			for (var i = 0; i < opRequested.Length; i++) {
-				var ri = new PackageOperationResponse {
+				var response = new PackageOperationResponse {
 					Code = result.Code
 				};
 				// An item missing for this position sets the code to Error and leaves Resolve and
 				// Reject null; a field missing from an item is left null.
-				if (rItems != null && rItems.Count > i) {
-					var dicItem = rItems[i];
-					ri.Resolve = dicItem.TryGetValue("resolve", out var resolve) ? resolve : null;
-					ri.Reject = dicItem.TryGetValue("reject", out var reject) ? reject : null;
+				if (items != null && items.Count > i) {
+					var dicItem = items[i];
+					response.Resolve = dicItem.TryGetValue("resolve", out var resolve) ? resolve : null;
+					response.Reject = dicItem.TryGetValue("reject", out var reject) ? reject : null;
 				} else {
-					ri.Code = Queue.ResultCodes.Error;
+					response.Code = Queue.ResultCodes.Error;
 				}
-				opRequested[i].Result = ri;
+				opRequested[i].Result = response;
 			}
 
 			var now = DateTime.Now;

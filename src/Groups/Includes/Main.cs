@@ -99,9 +99,9 @@ namespace ObneRen.Groups.Includes
 
             // cacheLifeTime is in seconds but CACHE_TIME is in minutes. For example, 30 expires
             // after 30 s, while null expires after 60 minutes.
-            var dateCase = cacheLifeTime != null && cacheLifeTime.HasValue ? DateTime.Now.AddSeconds(cacheLifeTime.Value) : DateTime.Now.AddMinutes(CACHE_TIME);
+            var absoluteExpiration = cacheLifeTime != null && cacheLifeTime.HasValue ? DateTime.Now.AddSeconds(cacheLifeTime.Value) : DateTime.Now.AddMinutes(CACHE_TIME);
 
-            _cache.Add(key, data, dateCase);
+            _cache.Add(key, data, absoluteExpiration);
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace ObneRen.Groups.Includes
             PackageRequest.AddToQueue(restFunctionName, cacheKey, cacheLifeTime, parameters);
             // The topic joins caller, function name and cache key, so calls that share caller and
             // parameters but differ in function or key get separate async results.
-            var rres = ExcelAsyncUtil.Run(callerName + "|" + restFunctionName + "|" + cacheKey, parameters, () =>
+            var asyncResult = ExcelAsyncUtil.Run(callerName + "|" + restFunctionName + "|" + cacheKey, parameters, () =>
             {
                 // ждём выполнения операции, так как Excel не дожидается результата в ExcelAsyncUtil.Run, возвращаем исходное значение "Загрузка данных"
                 while (data == null)
@@ -241,11 +241,11 @@ namespace ObneRen.Groups.Includes
 
             // ExcelAsyncUtil.Run returns #N/A while the task is still running. The cell then shows
             // the fetching state until Excel recalculates with the result.
-            if (rres.Equals(ExcelError.ExcelErrorNA))
+            if (asyncResult.Equals(ExcelError.ExcelErrorNA))
                 return new RestFuncResult(ERestFuncStatus.FetchingData);
 
             // The cast holds because the async lambda above always returns a RestFuncResult.
-            return (RestFuncResult)rres;
+            return (RestFuncResult)asyncResult;
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace ObneRen.Groups.Includes
                 {
                     // Zero, and double.Epsilon as the smallest positive double, count as "no data"
                     // when zeroIsCorrect is false. An int 0 counts too.
-                    if ((result.Value is int IntValue && IntValue == 0)
+                    if ((result.Value is int intValue && intValue == 0)
                         || (result.Value is double doubleValue && (doubleValue == 0d || doubleValue == double.Epsilon)))
                     {
                         Com.GetInstance().LogDebug("Сервер вернул результат равный нулю. Результат заменен на \"Нет данных\"");
@@ -424,7 +424,7 @@ namespace ObneRen.Groups.Includes
         /// </summary>
         protected static object ConvertResultToInt(string value)
         {
-            if ((int.TryParse(value, out int val)))
+            if (int.TryParse(value, out int val))
                 return val;
 
             return null;
@@ -435,7 +435,7 @@ namespace ObneRen.Groups.Includes
         /// </summary>
         protected static object ConvertResultToLong(string value)
         {
-            if ((long.TryParse(value, out long val)))
+            if (long.TryParse(value, out long val))
                 return val;
 
             return null;
@@ -462,19 +462,17 @@ namespace ObneRen.Groups.Includes
             {
                 var excelApp = (Application)ExcelDnaUtil.Application;
                 string strSep = excelApp.DecimalSeparator;
-                var f = excelApp.FixedDecimal;
-                var fd = excelApp.FixedDecimalPlaces;
+                var fixedDecimal = excelApp.FixedDecimal;
+                var fixedDecimalPlaces = excelApp.FixedDecimalPlaces;
 
                 // Формат для фиксированной точности
-                string strFormat = f ? $"{{0:f{fd}}}" : "{0:f}";
+                string strFormat = fixedDecimal ? $"{{0:f{fixedDecimalPlaces}}}" : "{0:f}";
 
                 // форматируем число
                 string valNew = string.Format(strFormat, val) + "%";
 
                 // подмена текущего разделителя целой и дробной части на случай использования на данной машине регионального разделителя "," или "."
-                string valRes = valNew.Replace(",", strSep).Replace(".", strSep);
-
-                return valRes;
+                return valNew.Replace(",", strSep).Replace(".", strSep);
             }
             return null;
         }
