@@ -221,12 +221,14 @@ namespace ObneRen.Libs.TaskQueue
                 Thread.Sleep(10);
             }
 
-            bool isCompleted;
+            bool isCompleted, isTimeout, isError;
             object completedData;
             lock (_tasksWithStatusCompleted) {
                 // Each status entry is removed once it has been read.
                 isCompleted = _tasksWithStatusCompleted.TryGetValue(taskId, out completedData);
                 _tasksWithStatusCompleted.Remove(taskId);
+                isTimeout = !isCompleted && _tasksWithStatusTimeoutExceeded.Remove(taskId);
+                isError = !isCompleted && !isTimeout && _tasksWithStatusErrorFinded.Remove(taskId);
             }
             if (isCompleted) {
                 result.Code = ResultCodes.Success;
@@ -234,22 +236,18 @@ namespace ObneRen.Libs.TaskQueue
                 Utils.GetInstance().GetLoggerInstance()
                     .Debug(@"Было обнаружено успешное завершение у задачи:" + taskId, "TaskQueue");
             } else {
-                lock (_tasksWithStatusCompleted) {
-                    if (_tasksWithStatusTimeoutExceeded.Contains(taskId)) {
-                        result.Code = ResultCodes.Timeout;
-                        Utils.GetInstance().GetLoggerInstance()
-                            .Debug(@"Было обнаружено завершение по таймауту у задачи:" + taskId, "TaskQueue");
-                        _tasksWithStatusTimeoutExceeded.Remove(taskId);
-                    } else if (_tasksWithStatusErrorFinded.Contains(taskId)) {
-                        result.Code = ResultCodes.Error;
-                        Utils.GetInstance().GetLoggerInstance()
-                            .Debug(@"Было обнаружено завершение с ошибкой у задачи:" + taskId, "TaskQueue");
-                        _tasksWithStatusErrorFinded.Remove(taskId);
-                    } else {
-                        result.Code = ResultCodes.Error;
-                        Utils.GetInstance().GetLoggerInstance()
-                            .Error(@"Не удалось найти задачу ни в одном из списков:" + taskId, "TaskQueue");
-                    }
+                if (isTimeout) {
+                    result.Code = ResultCodes.Timeout;
+                    Utils.GetInstance().GetLoggerInstance()
+                        .Debug(@"Было обнаружено завершение по таймауту у задачи:" + taskId, "TaskQueue");
+                } else if (isError) {
+                    result.Code = ResultCodes.Error;
+                    Utils.GetInstance().GetLoggerInstance()
+                        .Debug(@"Было обнаружено завершение с ошибкой у задачи:" + taskId, "TaskQueue");
+                } else {
+                    result.Code = ResultCodes.Error;
+                    Utils.GetInstance().GetLoggerInstance()
+                        .Error(@"Не удалось найти задачу ни в одном из списков:" + taskId, "TaskQueue");
                 }
                 // After a failure or timeout the key is dropped, so the next call with that key
                 // runs a fresh task. After a success the key stays, and later callers reuse the

@@ -296,12 +296,15 @@ namespace ObneRen.Libs.TaskQueue
                 Thread.Sleep(10);
             }
 
-            bool isCompleted;
+            // Each outcome collection is read and its entry removed under one lock.
+            bool isCompleted, isTimeout, isError;
             object completedData;
             lock (_lockCompletedTasks)
             {
                 isCompleted = _dicCompletedTasks.TryGetValue(taskId, out completedData);
                 _dicCompletedTasks.Remove(taskId);
+                isTimeout = !isCompleted && _listTimeoutTasks.Remove(taskId);
+                isError = !isCompleted && !isTimeout && _listErrorTasks.Remove(taskId);
             }
 
             if (isCompleted)
@@ -313,29 +316,22 @@ namespace ObneRen.Libs.TaskQueue
             }
             else
             {
-                lock (_lockCompletedTasks)
+                if (isTimeout)
                 {
-                    if (_listTimeoutTasks.Contains(taskId))
-                    {
-                        result.Code = ResultCodes.Timeout;
+                    result.Code = ResultCodes.Timeout;
 
-                        Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение по таймауту у задачи \"{taskId}\"", stage: STAGE);
+                    Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение по таймауту у задачи \"{taskId}\"", stage: STAGE);
+                }
+                else if (isError)
+                {
+                    result.Code = ResultCodes.Error;
 
-                        _listTimeoutTasks.Remove(taskId);
-                    }
-                    else if (_listErrorTasks.Contains(taskId))
-                    {
-                        result.Code = ResultCodes.Error;
-
-                        Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение с ошибкой у задачи \"{taskId}\"", stage: STAGE);
-
-                        _listErrorTasks.Remove(taskId);
-                    }
-                    else
-                    {
-                        result.Code = ResultCodes.Error;
-                        Utils.GetInstance().LogDebug(text: $"Не удалось найти задачу \"{taskId}\" ни в одном из списков", stage: STAGE);
-                    }
+                    Utils.GetInstance().LogDebug(text: $"Было обнаружено завершение с ошибкой у задачи \"{taskId}\"", stage: STAGE);
+                }
+                else
+                {
+                    result.Code = ResultCodes.Error;
+                    Utils.GetInstance().LogDebug(text: $"Не удалось найти задачу \"{taskId}\" ни в одном из списков", stage: STAGE);
                 }
 
                 // For a failed key the mapping is dropped, so the next call with that key enqueues
